@@ -1,3 +1,5 @@
+using System;
+
 public enum ActionState
 {
     /// <summary>
@@ -9,4 +11,34 @@ public enum ActionState
 public interface ActionCreator
 {
     GameAction CreateAction();
+}
+
+/// <summary>
+/// A step of an animation or flow. Start runs it; it calls Finish when done, which releases it
+/// and tells the composite that started it (on_finished).
+/// </summary>
+public class GameAction
+{
+    public ActionState state = ActionState.Created;
+    public Action<GameAction> on_finished;
+
+    public virtual void Start()
+    {
+        state = ActionState.Started;
+    }
+
+    protected void Finish()
+    {
+        state = ActionState.Finished;
+        Release();
+
+        if (on_finished != null)
+        {
+            on_finished(this);
+        }
+    }
+
+    protected virtual void Release()
+    {
+    }
 }

@@ -45,7 +45,7 @@ namespace PELTALIN.Glass.Globals
         public void Emmit(Evt evt, object data = null)
         {
             // Evt.None is never dispatched, and events with no registered reactions do nothing.
-            if (evt == Evt.None)
+            if (evt == Evt.none)
                 return;
 
             if (_reactions.ContainsKey(evt))

@@ -6,9 +6,8 @@ using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using PELTALIN.Glass.Puzzle;
 using PELTALIN.Glass.Globals;
-using PELTALIN.Glass.Audio;
 using PELTALIN.Glass.VFX;
-using PELTALIN.Glass.UX.UIAdapter;
+using static PELTALIN.Glass.UX.UIAdapter;
 
 namespace PELTALIN.Glass.Meta {
 /// <summary>

@@ -8,7 +8,6 @@ using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using PELTALIN.Glass.Globals;
 using PELTALIN.Glass.Puzzle;
-using PELTALIN.Glass.Audio;
 using PELTALIN.Libraries;
 
 namespace PELTALIN.Glass.Meta {

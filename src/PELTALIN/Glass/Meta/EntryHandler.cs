@@ -5,7 +5,6 @@ using PELTALIN.Glass.UX;
 using PELTALIN.Glass.Globals;
 using PELTALIN.Glass.VFX;
 using PELTALIN.Glass.Puzzle;
-using PELTALIN.Glass.Audio;
 using PELTALIN.Libraries;
 
 namespace PELTALIN.Glass.Meta {

@@ -711,7 +711,7 @@ namespace PELTALIN.Glass.Meta
             _rollState.after = after;
         }
 
-        public void AddDragDelta(Vector2 delta, bool controller)
+        public void AddDragDelta(Vector2 delta, bool byController)
         {
             _dejusted = true;
             var factor = (Env.me.options.GetSensitivity2() - 0.5f);

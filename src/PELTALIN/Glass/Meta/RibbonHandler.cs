@@ -227,7 +227,7 @@ namespace PELTALIN.Glass.Meta
 
 			int aa = 1;
 			int nn = 2;
-			if(App.ResolveAspectRatio() == AspectRatio.wide16_9)
+			if(App.ResolveAspectRatio() == AspectRatio.Aspect_16x9)
 			{
 				nn--;
 				aa--;

@@ -564,7 +564,7 @@ namespace PELTALIN.Glass.Puzzle {
 				SetOnDragMaterials();
 			}, (_) => {
 				_booming = false;
-			}, ZoomDirection.In, ignore_unboom: false, forced_unboom: forced);
+			}, ZoomDirection.In, dont_rotate: false, hold_dragging_pos: forced);
 
 			_needleHandler.InterruptScrolling();
 			// Position and local rotation are saved before dragging starts, because a failed drop
@@ -662,7 +662,7 @@ namespace PELTALIN.Glass.Puzzle {
 						_booming = false;
 						// The touch collider radius is restored after the return.
 						_touch_shell.radius = _touch_shell_rad;
-					}, ZoomDirection.Out /*unboom direction */, ignore_unboom: false, forced_unboom: false);
+					}, ZoomDirection.Out /*unboom direction */, dont_rotate: false, hold_dragging_pos: false);
 				}
 				else {
 					_booming = true;
@@ -683,7 +683,7 @@ namespace PELTALIN.Glass.Puzzle {
 							// Once stuck, the fragment never animates again, so its own boomerang
 							// component is removed.
 							GameObject.Destroy(_bumer);
-						}, ZoomDirection.None, ignore_unboom: true, forced_unboom: false);
+						}, ZoomDirection.None, dont_rotate: true, hold_dragging_pos: false);
 				}
 
 				_dragging = false;

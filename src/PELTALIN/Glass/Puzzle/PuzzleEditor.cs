@@ -14,7 +14,7 @@ namespace PELTALIN.Glass.Puzzle {
             if (Input.GetKeyUp(KeyCode.W) && Input.GetKey(KeyCode.RightShift) && Input.GetKey(KeyCode.LeftShift)) {
                 Env.me.meta.NewGame();
                 Env.me.SaveProfile();
-                App.Restart();
+                App.Restart(false, default(Resolution));
             }
 
             // Shift+Shift+P solves the open puzzle by sticking every fragment, or marks the

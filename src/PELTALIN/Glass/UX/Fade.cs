@@ -17,13 +17,13 @@ namespace PELTALIN.Glass.UX
 		bool _inited;
 		bool _locking;
 
-		public Fade( float time, FadeDirection direction, Action<float> update, Action before, Action after, float delay, bool locking ) 
+		public Fade( float time, FadeDirection dir, Action<float> on_update, Action on_start = null, Action on_finish = null, float delay = 0f, bool locking = true ) 
 		{
 			_time = time;
-			_direction = direction;
-			_after = after;
-			_before = before;
-			_update = update;
+			_direction = dir;
+			_after = on_finish;
+			_before = on_start;
+			_update = on_update;
 			_delay = delay;
 			_locking = locking;
 		}
@@ -66,7 +66,7 @@ namespace PELTALIN.Glass.UX
 					// and 1 for fade out.
 					if ( !_inited )
 					{
-						_update( _direction == FadeDirection.In ? 0 : 1 );
+						_update( _direction == FadeDirection.In__ToBlack ? 0 : 1 );
 						_inited = true;
 					}
 					return;
@@ -76,7 +76,7 @@ namespace PELTALIN.Glass.UX
 			// A zero time gives an infinite or NaN ratio; the clamp turns the infinite case into
 			// 1.
 			float current = Mathf.Clamp01( ( ( Time.time - _started ) / _time ) );
-			float value = _direction == FadeDirection.In ? current : ( 1 - current );
+			float value = _direction == FadeDirection.In__ToBlack ? current : ( 1 - current );
 			
 			_update( value );
 			

@@ -1,5 +1,4 @@
 using UnityEngine;
-using PELTALIN.Glass.UX.Actions;
 
 namespace PELTALIN.Glass.UX {
 public class GlobeEjectable : Ejectable {
