@@ -7,6 +7,17 @@ public static class Program
 {
 	public static int Main(string[] args)
 	{
+		if (!Start(args))
+			return 2;
+		var runner = new Runner(Console.Out);
+		string line;
+		while (!Engine.QuitRequested && (line = Console.ReadLine()) != null && runner.Run(line)) { }
+		return 0;
+	}
+
+	/// <summary>Sets up the machine from the options and starts the game; false on a bad option.</summary>
+	public static bool Start(string[] args)
+	{
 		int width = 1920, height = 1080;
 		for (int i = 0; i < args.Length; i += 2)
 		{
@@ -30,7 +41,7 @@ public static class Program
 			catch (Exception)
 			{
 				Console.Error.WriteLine("usage: Player [--screen WxH] [--language NAME] [--steam-id N] [--memory MB] [--shader-level N]");
-				return 2;
+				return false;
 			}
 		}
 		Screen.SetResolution(width, height, Screen.fullScreen, 60);
@@ -40,10 +51,6 @@ public static class Program
 		Engine.LoadScene("Launcher");
 		Engine.Frame(); // App asks for Illusions, loaded at the end of this frame
 		Engine.Frame(); // its Start runs
-
-		var runner = new Runner(Console.Out);
-		string line;
-		while (!Engine.QuitRequested && (line = Console.ReadLine()) != null && runner.Run(line)) { }
-		return 0;
+		return true;
 	}
 }
