@@ -44,15 +44,17 @@ public class Runner
 		switch (verb)
 		{
 			case "quit": return false;
-			case "wait": Engine.RunFor(Num(a, 0)); return true;
+			case "wait": Need(a, 1, 1); Engine.RunFor(Num(a, 0)); return true;
 			case "key": Key(a, true); Key(a, false); return true;
 			case "hold": Key(a, true); return true;
 			case "release": Key(a, false); return true;
 			case "mouse":
+				Need(a, 2, 2);
 				Input.mousePosition = new Vector3(Num(a, 0), Num(a, 1), 0f);
 				Engine.Frame();
 				return true;
 			case "button":
+				Need(a, 1, 1);
 				int button = (int)Num(a, 0);
 				Input.SetMouseButton(button, true);
 				Engine.Frame();
@@ -60,18 +62,21 @@ public class Runner
 				Engine.Frame();
 				return true;
 			case "show":
+				Need(a, 0, 1);
 				if (a.Count == 0)
 				{
 					foreach (var root in Engine.SceneRoots()) Show(root.transform, 0);
 					return true;
 				}
 				break;
-			case "click": case "drag": case "rdrag": case "scroll": case "where":
-				if (a.Count > 0) break;
-				throw new BadLine();
-			default:
-				throw new BadLine();
+			case "click": case "where": Need(a, 1, 1); break;
+			case "scroll": Need(a, 2, 2); break;
+			case "drag": case "rdrag": Need(a, 3, 4); break;
+			default: throw new BadLine();
 		}
+		var n = Enumerable.Range(1, a.Count - 1).Select(i => Num(a, i)).ToList(); // the numbers after PATH
+		int steps = n.Count > 2 ? (int)n[2] : 10;
+		if (steps < 1) throw new BadLine();
 		var t = Find(a[0]);
 		if (t == null)
 		{
@@ -83,10 +88,14 @@ public class Runner
 		else if (verb == "where") Where(a[0], t);
 		else if (!t.gameObject.activeInHierarchy) _out.WriteLine("error: inactive: " + a[0]);
 		else if (verb == "click") Click(t);
-		else if (verb == "scroll") Scroll(t, Num(a, 1));
-		else Drag(t, Num(a, 1), Num(a, 2), a.Count > 3 ? (int)Num(a, 3) : 10,
-			verb == "drag" ? PointerEventData.InputButton.Left : PointerEventData.InputButton.Right);
+		else if (verb == "scroll") Scroll(t, n[0]);
+		else Drag(t, n[0], n[1], steps, verb == "drag" ? PointerEventData.InputButton.Left : PointerEventData.InputButton.Right);
 		return true;
+	}
+
+	static void Need(List<string> a, int min, int max)
+	{
+		if (a.Count < min || a.Count > max) throw new BadLine();
 	}
 
 	// Words split on spaces; a double-quoted word may hold spaces (object names such as "Point 3").
@@ -116,14 +125,15 @@ public class Runner
 	static float Num(List<string> a, int i)
 	{
 		float value;
-		if (i >= a.Count || !float.TryParse(a[i], NumberStyles.Float, CultureInfo.InvariantCulture, out value)) throw new BadLine();
+		if (!float.TryParse(a[i], NumberStyles.Float, CultureInfo.InvariantCulture, out value)) throw new BadLine();
 		return value;
 	}
 
 	static void Key(List<string> a, bool down)
 	{
 		KeyCode key;
-		if (a.Count == 0 || !Enum.TryParse(a[0], true, out key)) throw new BadLine();
+		Need(a, 1, 1);
+		if (!Enum.TryParse(a[0], true, out key)) throw new BadLine();
 		Input.SetKey(key, down);
 		Engine.Frame();
 	}
@@ -230,7 +240,6 @@ public class Runner
 	// Press, then steps one a frame (the first also begins the drag, as Unity's does once the pointer moves), then release and end.
 	void Drag(Transform t, float dx, float dy, int steps, PointerEventData.InputButton button)
 	{
-		if (steps < 1) throw new BadLine();
 		int mouse = button == PointerEventData.InputButton.Left ? 0 : 1;
 		var e = Pointer(t, button);
 		Input.SetMouseButton(mouse, true);
