@@ -35,7 +35,7 @@ public static class Content
 		("FISH", "F4", 4, "Night", 0, 3, new int[0]),
 		("PUMP", "F5", 4, "Day", 0, 0, new int[0]),
 		("MASTER", "CMASTER", 6, "Master", 0, 1, new int[0]),
-		("MIRROR", "D1", 4, "Night", 1, 2, new int[0]) };
+		("MOLE", "D1", 4, "Night", 1, 2, new int[0]) };
 
 	public static void FillCfg(Cfg cfg)
 	{
@@ -60,7 +60,7 @@ public static class Content
 			e.map_angle = p.angle;
 			e.thumb = Tex(p.name + "_thumb");
 			e.badge = Tex(p.name + "_badge");
-			e.color = Color.HSVToRGB(i / 7f, 0.6f, 0.8f);
+			e.color = Color.HSVToRGB((float)i / Puzzles.Length, 0.6f, 0.8f);
 			return e;
 		}).ToList();
 	}
@@ -71,7 +71,6 @@ public static class Content
 		foreach (var name in new[] { "GlobeBulb", "GlobeBulbBig", "GlobeBulbMaster", "GlobeBulb_DLC1" })
 			Engine.RegisterAsset(name, Engine.MakeAsset(() => Bulb(name)));
 		Engine.RegisterAsset("FragmentGlow", Engine.MakeAsset(() => Leaf("FragmentGlow", null, new Rect(-0.5f, -0.5f, 1, 1), 1)));
-		Engine.RegisterAsset("PLACEHOLDER_back", Tex("PLACEHOLDER_back"));
 		foreach (var p in Puzzles)
 		{
 			var assets = ScriptableObject.CreateInstance<PuzzleEntryAssets>();
@@ -217,22 +216,21 @@ public static class Content
 		Leaf("Blank", blanks, whole);
 		// PuzzleSetup is internal to the game, so it is reached by name.
 		var setup = go.AddComponent(typeof(Cfg).Assembly.GetType("PELTALIN.Glass.Puzzle.PuzzleSetup"));
+		if (anchors.Length == 0)
+			return go;
+		var roots = new[] { Child("Anchors", go.transform), Child("Anchors2", go.transform) };
+		foreach (var root in roots)
+			Child("Curve", root);
 		var bindType = setup.GetType().GetNestedType("AnchorBind");
-		if (anchors.Length > 0)
+		var binds = (IList)setup.GetType().GetField("anchors").GetValue(setup);
+		foreach (int n in anchors)
 		{
-			foreach (var root in new[] { Child("Anchors", go.transform), Child("Anchors2", go.transform) })
-			{
-				Child("Curve", root);
-				foreach (int n in anchors)
-					Leaf("Anchor." + n, root, Cell(n, frags, 0.3f));
-			}
-			foreach (int n in anchors)
-			{
-				var bind = Activator.CreateInstance(bindType);
-				bindType.GetField("anchor").SetValue(bind, "Anchor." + n);
-				bindType.GetField("fragment").SetValue(bind, name + "." + n);
-				((IList)setup.GetType().GetField("anchors").GetValue(setup)).Add(bind);
-			}
+			foreach (var root in roots)
+				Leaf("Anchor." + n, root, Cell(n, frags, 0.3f));
+			var bind = Activator.CreateInstance(bindType);
+			bindType.GetField("anchor").SetValue(bind, "Anchor." + n);
+			bindType.GetField("fragment").SetValue(bind, name + "." + n);
+			binds.Add(bind);
 		}
 		return go;
 	}
