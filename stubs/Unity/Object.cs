@@ -409,5 +409,8 @@ namespace UnityEngine
 		public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 	}
 
-	public class RectTransform : Transform { }
+	public class RectTransform : Transform
+	{
+		public Vector2 sizeDelta = new Vector2(100f, 100f); // Unity's size for a new UI object; the pivot is its centre
+	}
 }

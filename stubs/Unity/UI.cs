@@ -98,7 +98,7 @@ namespace UnityEngine.UI
 		public bool interactable = true;
 	}
 
-	public class Toggle : Selectable
+	public class Toggle : Selectable, IPointerClickHandler
 	{
 		[Serializable]
 		public class ToggleEvent : UnityEvent<bool> { }
@@ -117,9 +117,14 @@ namespace UnityEngine.UI
 				onValueChanged.Invoke(value);
 			}
 		}
+
+		public void OnPointerClick(PointerEventData eventData)
+		{
+			if (interactable && eventData.button == PointerEventData.InputButton.Left) isOn = !isOn;
+		}
 	}
 
-	public class Slider : Selectable
+	public class Slider : Selectable, IPointerDownHandler, IDragHandler
 	{
 		[Serializable]
 		public class SliderEvent : UnityEvent<float> { }
@@ -141,9 +146,21 @@ namespace UnityEngine.UI
 				onValueChanged.Invoke(value);
 			}
 		}
+
+		public void OnPointerDown(PointerEventData eventData) { UpdateDrag(eventData); }
+
+		public void OnDrag(PointerEventData eventData) { UpdateDrag(eventData); }
+
+		// As Unity's: the value goes where the pointer is along the slider's width.
+		void UpdateDrag(PointerEventData e)
+		{
+			if (!interactable || e.button != PointerEventData.InputButton.Left || e.pressEventCamera == null) return;
+			float x = transform.InverseTransformPoint(e.pressEventCamera.ScreenToWorldPoint(e.position)).x;
+			value = minValue + (maxValue - minValue) * (x / ((RectTransform)transform).sizeDelta.x + 0.5f);
+		}
 	}
 
-	public class Dropdown : Selectable
+	public class Dropdown : Selectable, IPointerClickHandler
 	{
 		[Serializable]
 		public class DropdownEvent : UnityEvent<int> { }
@@ -183,6 +200,12 @@ namespace UnityEngine.UI
 		public void AddOptions(List<string> texts)
 		{
 			foreach (var text in texts) options.Add(new OptionData(text));
+		}
+
+		// Unity opens the list to pick from; with no list shown here a click picks the next option, wrapping.
+		public void OnPointerClick(PointerEventData eventData)
+		{
+			if (interactable && eventData.button == PointerEventData.InputButton.Left && options.Count > 0) value = (_value + 1) % options.Count;
 		}
 	}
 }
