@@ -32,7 +32,7 @@ namespace PELTALIN.Glass.Meta
 			// Removes the two placeholder children from the container before any cards are
 			// spawned.
 			Destroy(container.GetChild(0).gameObject);
-			Destroy(container.GetChild(0).gameObject);
+			Destroy(container.GetChild(1).gameObject);
 			this._force_momento = new ForceMomento(0.8f, 1f, Env.me.ux.decay_curve);
 		}
 
