@@ -82,7 +82,6 @@ namespace PELTALIN.Glass.Meta
         public RectTransform globe_root;
         
         private bool _dejusted;
-        private RectTransform _globeCamTransform;
         private GameObject _selector;
         private string _countryTag;
 
@@ -914,7 +913,7 @@ namespace PELTALIN.Glass.Meta
 
         public void SyncQuadedMapContainer()
         {
-            var pos_a = _globeCamTransform.localPosition;
+            var pos_a = globeCam.transform.localPosition;
             pos_a.z = 0;
             var localScale = WorldMapCanvas.GetComponent<RectTransform>().localScale.x;
             var pos_b = globe_root.localPosition * localScale;
