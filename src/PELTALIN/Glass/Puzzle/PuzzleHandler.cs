@@ -618,15 +618,15 @@ namespace PELTALIN.Glass.Puzzle
             GetVFX("Overlay").Reset();
 
             Texture2D glass_frag = _spawned_entry_assets.glass;
-            GetGlassVFX("frg_on_clock").mask = _spawned_entry.assets.mask;
+            GetGlassVFX("frg_on_clock").mask = _spawned_entry_assets.mask;
             GetGlassVFX("frg_on_clock").glass = glass_frag;
             GetGlassVFX("frg_on_clock").ApplyTextures();
 
-            GetGlassVFX("frg_on_drag").mask = _spawned_entry.assets.mask;
+            GetGlassVFX("frg_on_drag").mask = _spawned_entry_assets.mask;
             GetGlassVFX("frg_on_drag").glass = glass_frag;
             GetGlassVFX("frg_on_drag").ApplyTextures();
 
-            GetGlassVFX("frg_complete").mask = _spawned_entry.assets.mask;
+            GetGlassVFX("frg_complete").mask = _spawned_entry_assets.mask;
             GetGlassVFX("frg_complete").glass = glass_frag;
             GetGlassVFX("frg_complete").ApplyTextures();
             
