@@ -355,13 +355,14 @@ public static class Scenes
 		handler.progress_indicator = Label("Progress", title.transform, -100, 0);
 		handler.progress_indicator_pcnt = Label("ProgressCount", title.transform, 100, 0);
 
-		// The ribbon of solved puzzles: its placeholder card is what its Awake removes (Destroy is deferred, so both its calls get child 0).
+		// The ribbon of solved puzzles: its two placeholder cards are what its Awake removes.
 		var ribbonObj = Eject(Ui("Ribbon", lobby, -600, -430), "lobby_stand", EjectDirection.Down);
 		var ribbon = handler.ribbon = ribbonObj.AddComponent<RibbonHandler>();
 		ribbon.spacing = 200;
 		ribbon.items_count_169 = 6;
 		ribbon.container = Rect("Cards", ribbonObj.transform, 25, 0);
-		Ui("Placeholder", ribbon.container);
+		Ui("Placeholder1", ribbon.container);
+		Ui("Placeholder2", ribbon.container);
 		Wheel("lobby_needle_left1", ribbonObj.transform, -100, 0);
 		Wheel("lobby_needle_right1", ribbonObj.transform, 1300, 0);
 
