@@ -1,6 +1,7 @@
 using System.Text;
 using PELTALIN.Glass.Globals;
 using PELTALIN.Glass.Meta;
+using PELTALIN.Glass.Puzzle;
 using PELTALIN.Glass.VFX;
 using Steamworks;
 using UnityEngine;
@@ -43,6 +44,7 @@ public class MetaTests
 			Assert.False(Env.me.ux.intermission_screen.activeSelf);
 		}, first.Folder);
 	});
+
 	[Fact]
 	public void Lobby_RibbonWaypointsAndFocus() => Game.Isolated(() =>
 	{
@@ -212,5 +214,57 @@ public class MetaTests
 		Assert.Equal("open", Badge("F2"));
 		game.Do("click TicketsPanel/btn_close_tickets_panel");
 		Assert.False(Env.me.ux.tickets_panel.activeSelf);
+	});
+
+	[Fact]
+	public void Options_EachControlChangesItsSetting_ClosingSaves_NextStartLoads() => Game.Isolated(() =>
+	{
+		var game = new Game();
+		game.Do("wait 3; click Entry/Menu/btn_show_options; drag Options/sl_music -40 0; drag Options/sl_effects 20 0; drag Options/sl_sensitivity 30 0; drag Options/sl_sensitivity2 -30 0");
+		Assert.Equal(0.1f, Env.me.music.transform.Find("Entry").GetComponent<AudioSource>().volume, 3);
+		Assert.Equal(0.7f, Env.me.sounds.transform.Find("button_click").GetComponent<AudioSource>().volume, 3);
+		game.Do("click Options/tg_vsync; click Options/dd_antialiasing; click Options/tg_postfxs");
+		Assert.Equal((0, 8), (QualitySettings.vSyncCount, QualitySettings.antiAliasing));
+		Assert.False(Env.me.fx_contrast.enabled);
+		Assert.All(Resources.FindObjectsOfTypeAll(typeof(SpotlightVFX)), s => Assert.False(((SpotlightVFX)s).gameObject.activeSelf));
+		game.Do("click Options/tg_hcursor; click Options/tg_starters_hint; click Options/tg_inversed_scroll; click Options/tg_inversed_rotation; click Options/tg_exclusive_rotation");
+		Assert.False(File.Exists("settings.txt") && File.ReadAllText("settings.txt").Contains("\"opt_VSync\": 0"));
+		game.Do("click Options/btn_close_options");
+		Assert.False(Env.me.ux.options_screen.activeSelf);
+		var saved = Newtonsoft.Json.JsonConvert.DeserializeObject<Options.Settings>(game.File("settings.txt"));
+		Assert.Equal("0.1 0.7 0.8 0.2", string.Join(" ", new[] { saved.opt_MusicVolume, saved.opt_EffectsVolume, saved.opt_DialsSensitivity, saved.opt_MapSensitivity }.Select(v => v.ToString("0.0"))));
+		Assert.Equal((0, 8, false, false), (saved.opt_VSync, saved.opt_AA_level, saved.opt_PostFXs, saved.opt_Spots));
+		Assert.Equal((false, false, true, true, true), (saved.opt_HardwareCursor, saved.opt_StartersHint, saved.opt_InversedScrolling, saved.opt_InversedRotation, saved.opt_ExclusiveRotation));
+		Game.Isolated(folder =>
+		{
+			new Game("", folder).Do("wait 3; click Entry/Menu/btn_show_options");
+			Assert.Equal((0, 8), (QualitySettings.vSyncCount, QualitySettings.antiAliasing));
+			Assert.Equal(0.1f, Env.me.options.music_channel.volume, 3);
+			var handler = Env.me.ux.options_screen.GetComponent<OptionsHandler>();
+			Assert.Equal((0.8f, false, true), (handler.sl_sensitivity.value, handler.tg_hcursor.isOn, handler.tg_exclusive_rotation.isOn));
+		}, game.Folder);
+	});
+
+	[Fact]
+	public void Options_ResolutionInOtherAspectRangeRestartsKeepingTheSave() => Game.Isolated(() =>
+	{
+		var game = new Game("--screen 1920x1200");
+		// A globe drag marks the lobby hint seen, in memory only: the restart saves it.
+		game.Do(Lobby + "; drag Lobby/Globe 50 0; click Lobby/btn_show_options; click Options/dd_resolutions; click Options/btn_close_options; wait 5");
+		Assert.Equal((1366, AspectRange.universal), (Screen.width, App.current_aspect));
+		Assert.Contains("App.Restart(True,1366 x 768 @ 60Hz)", game.Output);
+		Assert.Contains("Caption \"Continue\"", game.Do("show Entry/Menu"));
+		Assert.True(Env.me.meta.State().msg_intro_shown);
+	});
+
+	[Fact]
+	public void Options_ResolutionInSameAspectRangeOnlyApplies() => Game.Isolated(() =>
+	{
+		var game = new Game();
+		var env = Env.me;
+		game.Do("wait 3; click Entry/Menu/btn_show_options; click Options/dd_resolutions; click Options/btn_close_options; wait 1");
+		Assert.Equal((1366, 768), (Screen.width, Screen.height));
+		Assert.True(env == Env.me && env != null);
+		Assert.False(Env.me.ux.options_screen.activeSelf);
 	});
 }
