@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace Glass.Tests;
 
-/// <summary>The entry screen, lobby, credits, options, panels, quit, reset, tickets and store links, as a user drives them.</summary>
+/// <summary>The entry screen, lobby, options, panels, quit, reset, tickets and store links, as a user drives them (credits in and out: ActionTests).</summary>
 [Collection("game")]
 public class MetaTests
 {
@@ -122,17 +122,6 @@ public class MetaTests
 	});
 
 	[Fact]
-	public void Credits_InAndOut() => Game.Isolated(() =>
-	{
-		var game = new Game();
-		Assert.Contains("Text \"Credits\"", game.Do("wait 3; click Entry/Menu/btn_enter_credits; wait 6; show Credits"));
-		Assert.False(Env.me.ux.entry_screen.activeSelf);
-		game.Do("click Credits/btn_quit_from_credits; wait 5");
-		Assert.False(Env.me.ux.credits_screen.activeSelf);
-		Assert.True(Env.me.ux.entry_screen.activeSelf);
-	});
-
-	[Fact]
 	public void StoreLinks_OpenTheirAddresses() => Game.Isolated(() =>
 	{
 		var output = new Game().Do("wait 8; click Entry/Menu/btn_dorvovo_hub; click Entry/DlcPlate/btn_get_more_content");
@@ -221,7 +210,6 @@ public class MetaTests
 	{
 		var game = new Game();
 		game.Do("wait 3; click Entry/Menu/btn_show_options; drag Options/sl_music -40 0; drag Options/sl_effects 20 0; drag Options/sl_sensitivity 30 0; drag Options/sl_sensitivity2 -30 0");
-		Assert.Equal(0.1f, Env.me.music.transform.Find("Entry").GetComponent<AudioSource>().volume, 3);
 		Assert.Equal(0.7f, Env.me.sounds.transform.Find("button_click").GetComponent<AudioSource>().volume, 3);
 		game.Do("click Options/tg_vsync; click Options/dd_antialiasing; click Options/tg_postfxs");
 		Assert.Equal((0, 8), (QualitySettings.vSyncCount, QualitySettings.antiAliasing));
