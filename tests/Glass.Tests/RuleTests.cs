@@ -73,7 +73,7 @@ public class RuleTests
 
 		var saved = Read(Path.Combine(folder, "Saves", Save));
 		Assert.Equal("01", (string)saved["revision"]);
-		Assert.Equal(new[] { "DISHES", "TWINS", "ULITKA", "FISH", "PUMP", "MASTER", "MIRROR" },
+		Assert.Equal(new[] { "DISHES", "TWINS", "ULITKA", "FISH", "PUMP", "MASTER", "MOLE" },
 			saved["puzzles"].Select(p => (string)p["puzzle_name"]));
 	});
 
@@ -126,7 +126,8 @@ public class RuleTests
 	[Fact]
 	public void Locale_EachSteamLanguageMapsToItsLocale_UnknownToEn()
 	{
-		foreach (var pair in new[] { "schinese chs", "tchinese cht", "english en", "french fr", "german de", "italian it",
+		// french: BootTests.
+		foreach (var pair in new[] { "schinese chs", "tchinese cht", "english en", "german de", "italian it",
 			"japanese jp", "koreana ko", "brazilian br", "russian ru", "spanish sp", "klingon en" })
 			Game.Isolated(pair =>
 			{
@@ -139,17 +140,19 @@ public class RuleTests
 	[Fact]
 	public void Locale_OwnStringThenEnglishThenId_LabelsFollowAChange() => Game.Isolated(() =>
 	{
-		// The data file holds English only: give French one string of its own.
+		// The data file holds English only: give German one string of its own.
 		var locales = (Dictionary<string, Dictionary<string, string>>)typeof(Localization)
 			.GetField("_locales", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Localization.me);
-		locales["fr"]["STR_ENTER_BEGIN"] = "Commencer";
+		locales["de"]["STR_ENTER_BEGIN"] = "Beginnen";
 
-		var game = new Game("--language french");
-		Assert.Contains("Caption \"Commencer\"", game.Do("wait 3; show Entry/Menu"));
+		var game = new Game();
+		Assert.Contains("Caption \"Begin\"", game.Do("wait 3; show Entry/Menu"));
+		Localization.me.ChangeLocale("de");
+		Assert.Contains("Caption \"Beginnen\"", game.Do("show Entry/Menu"));
 		Assert.Equal("Continue", Localization.me.Localize("STR_ENTER_CONTINUE"));
 		Assert.Equal("?STR_NOWHERE?", Localization.me.Localize("str_nowhere"));
 
-		Localization.me.ChangeLocale("de");
+		Localization.me.ChangeLocale("it");
 		Assert.Contains("Caption \"Begin\"", game.Do("show Entry/Menu"));
 	});
 
@@ -167,19 +170,18 @@ public class RuleTests
 	public void Achievements_SyncAtEntry_FromSolvedPuzzles() => Game.Isolated(() =>
 	{
 		var game = new Game();
-		// The content is small: the configuration gains the arm's sixth puzzle (as DLC first) and 25 more.
+		// The content is small: the configuration gains 25 puzzles; MOLE, the arm's sixth, is DLC.
 		var cfg = Cfg.me.puzzles_cfg;
-		foreach (var name in Enumerable.Range(1, 25).Select(i => "X" + i).Append("MOLE"))
+		foreach (var name in Enumerable.Range(1, 25).Select(i => "X" + i))
 		{
 			var e = ScriptableObject.CreateInstance<PuzzleEntrySetup>();
 			e.puzzle_name = name;
 			e.country_tag = "F1";
-			e.dlc = name == "MOLE" ? 1 : 0;
 			cfg.Add(e);
 		}
-		Card("MIRROR").completed = 1;
+		Card("MOLE").completed = 1;
 		game.Do("wait 5");
-		Assert.Equal(new[] { "ACH_MIRROR" }, SteamUserStats.Achievements);
+		Assert.Equal(new[] { "ACH_MOLE" }, SteamUserStats.Achievements);
 
 		foreach (var name in new[] { "DISHES", "TWINS", "ULITKA", "PUMP", "FISH", "MOLE" })
 			Card(name).completed = Card(name).completed_nightmare = 1;
