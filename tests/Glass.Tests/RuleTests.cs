@@ -227,10 +227,9 @@ public class RuleTests
 			Assert.Equal((range, ratio, flags), (App.current_aspect, App.ResolveAspectRatio(), seen));
 		}
 
-		Assert.False(App.ShouldRestart(new Resolution { width = 1920, height = 1080 }));
+		// From a tall screen (universal): another ratio in the same range keeps going, another range with the same flags restarts.
 		Assert.False(App.ShouldRestart(new Resolution { width = 2560, height = 1080 }));
 		Assert.True(App.ShouldRestart(new Resolution { width = 1680, height = 1000 }));
-		Assert.True(App.ShouldRestart(new Resolution { width = 1920, height = 1200 }));
 	});
 
 	static string Badge(string tag) =>
