@@ -32,7 +32,7 @@ public static class Content
 		("DISHES", "F1", 4, "Day", 0, 0, new int[0]),
 		("TWINS", "F2", 4, "Night", 0, 1, new[] { 1 }),
 		("ULITKA", "F3", 4, "Day", 0, 2, new int[0]),
-		("FISH", "F4", 4, "Night", 0, 3, new int[0]),
+		("FISH", "F4", 12, "Night", 0, 3, new[] { 1, 2 }),
 		("PUMP", "F5", 4, "Day", 0, 0, new int[0]),
 		("MASTER", "CMASTER", 6, "Master", 0, 1, new int[0]),
 		("MOLE", "D1", 4, "Night", 1, 2, new int[0]) };
