@@ -187,10 +187,7 @@ public class PuzzleTests
         game.Do("button 0; wait 2");
         Assert.NotNull(OnNeedle(game, "DISHES.2"));
 
-        game.Do("key Escape; click EscapePanel/btn_show_options");
-        var options = Obj("Options").GetComponent<OptionsHandler>();
-        options.tg_inversed_rotation.isOn = options.tg_exclusive_rotation.isOn = true;
-        game.Do("key Escape");
+        game.Do("key Escape; click EscapePanel/btn_show_options; click Options/tg_inversed_rotation; click Options/tg_exclusive_rotation; key Escape");
         Put(game, "DISHES.2", 0, 0, "click");
         was = (int)Math.Round(f.transform.eulerAngles.z / 30) % 12;
         game.Do("key D");
