@@ -1,4 +1,5 @@
 // Stand-in for the Steam client (Steamworks.NET): language, DLC ownership, account id and achievements, held in memory.
+using System;
 using System.Collections.Generic;
 
 namespace Steamworks
@@ -54,12 +55,14 @@ namespace Steamworks
 		public static bool SetAchievement(string pchName)
 		{
 			Achievements.Add(pchName);
+			Console.WriteLine("SetAchievement: " + pchName);
 			return true;
 		}
 
 		public static bool StoreStats()
 		{
 			StoreCount++;
+			Console.WriteLine("StoreStats");
 			return true;
 		}
 	}
