@@ -341,6 +341,21 @@ public class PuzzleTests
     });
 
     [Fact]
+    public void Replay_DealsTheFragmentsAtTheSamePlacesEachTime() => Game.Isolated(() =>
+    {
+        var game = Lobby();
+        var dealt = new List<string>();
+        for (int i = 0; i < 3; i++)
+        {
+            Play(game);
+            dealt.Add(string.Join(" ", Env.me.puzzle.needles.SelectMany(n => Children(n.container)
+                .Select(f => string.Join(",", Where(game, $"Puzzle/PuzzleHandler/{n.name}/container/{f}").Take(2)))).OrderBy(p => p)));
+            game.Do("key Escape; click Puzzle/UI/btn_quit_from_puzzle; wait 8");
+        }
+        Assert.Single(dealt.Distinct());
+    });
+
+    [Fact]
     public void Shards_MasterSpawnsWhatWasCollected_LastPuzzlePlaysTheFinaleThenCredits() => Game.Isolated(() =>
     {
         var game = Lobby();

@@ -166,6 +166,9 @@ namespace PELTALIN.Glass.Puzzle {
         }
 
         internal void BeginSpawning() {
+            // The last puzzle's ejection may have moved the container after DespawnFragments:
+            // EndSpawning counts its offset from a container at rest.
+            container.localPosition = new Vector3(0f, 0f, 0f);
         }
 
         internal void EndSpawning() {
