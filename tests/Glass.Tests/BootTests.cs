@@ -82,4 +82,25 @@ public class BootTests
         Assert.Contains("ProgressCount \"1/4\"", output);
         Assert.DoesNotContain("EXCEPTION", game.Output);
     });
+
+    [Fact]
+    public void LowMemory_CompletedCardIsBuiltAndToggled_TheCompletionIsSaved() => Game.Isolated(() =>
+    {
+        var game = new Game("--memory 256");
+        game.Do("wait 3; click Entry/Menu/btn_enter_lobby; wait 26; click Lobby/Info/btn_play_puzzle; wait 6; hold LeftShift; hold RightShift; key P; "
+            + "release LeftShift; release RightShift; wait 8; click Puzzle/UI/CompleteName/btn_complete_from_puzzle; wait 30; click Lobby/Info/btn_toggle_description; wait 1");
+
+        Assert.Equal(1, Env.me.lobby.ribbon.container.childCount);
+        Assert.DoesNotContain("EXCEPTION", game.Output);
+        Game.Isolated(folder =>
+        {
+            var again = new Game("--memory 256", folder);
+            again.Do("wait 3; click Entry/Menu/btn_enter_lobby; wait 8; click Lobby/Ribbon/Cards/PuzzleCard(Clone); wait 3");
+            Assert.Equal(1, Env.me.meta.FindPuzzleByName("DISHES").completed);
+            Assert.True(Env.me.lobby.clock_glass.gameObject.activeSelf);
+            again.Do("click Lobby/Info/btn_toggle_description; wait 1");
+            Assert.True(Env.me.lobby.clock_blank.gameObject.activeSelf);
+            Assert.DoesNotContain("EXCEPTION", again.Output);
+        }, game.Folder);
+    });
 }

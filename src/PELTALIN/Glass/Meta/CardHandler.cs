@@ -90,7 +90,7 @@ public class CardHandler : MonoBehaviour, IPointerEnterHandler, IPointerExitHand
         
         Texture2D tex = _card.completed > 0 ? meta_pe.thumb : null;
         
-        blank_img_atlassed.sprite = meta_pe.assets.portal_thumb;
+        blank_img_atlassed.sprite = (App.AsyncAssets() ? Resources.Load<PuzzleEntryAssets>(meta_pe.puzzle_name + "_config") : meta_pe.assets).portal_thumb;
         clock_img_single.texture = tex;
 
         clock_img_single.color = new Color(1, 1, 1, _card.completed > 0 ? 1 : 0.5f);

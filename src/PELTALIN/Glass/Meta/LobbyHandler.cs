@@ -437,7 +437,7 @@ namespace PELTALIN.Glass.Meta
 			var card = GetFocusedPuzzle();
 			this.mode_solution = !this.mode_solution;
 			UpdateStatsInstantly(card);
-			UpdateClockInstantlyImpl(card, card.Setup(), card.Setup().assets);
+			UpdateClockInstantly(card);
 		}
 
 		void UpdateClockInstantlyImpl(PuzzleCard card, PuzzleEntrySetup entry, PuzzleEntryAssets assets)
