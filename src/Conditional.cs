@@ -21,12 +21,13 @@ public class Conditional : MonoBehaviour {
 
     void Awake()
     {
-        // A null obj falls back to this GameObject, so every case below can cast obj as
-        // GameObject.
+        // A null obj falls back to this GameObject; a component stands for its own GameObject
+        // where a case needs one.
         if (obj == null)
         {
             obj = gameObject;
         }
+        GameObject target = obj is Component component ? component.gameObject : obj as GameObject;
      
         if (MatchDefineCondition())
 	        switch (action)
@@ -48,12 +49,12 @@ public class Conditional : MonoBehaviour {
 	                Material material_instance = new Material(material);            
 	                if (this.recursive)
 	                {
-	                    MeshRenderer[] renderers = (obj as GameObject).GetComponentsInChildren<MeshRenderer>();
+	                    MeshRenderer[] renderers = target.GetComponentsInChildren<MeshRenderer>();
 	                    foreach (MeshRenderer Renderer in renderers)
 	                        Renderer.material = material_instance;
 	                }
 	                else
-	                (obj as GameObject).GetComponent<MeshRenderer>().material = material_instance;
+	                target.GetComponent<MeshRenderer>().material = material_instance;
 	                break;
 	            case Action.Destroy:
 	                // Deactivating first stops the object before the deferred Destroy removes it
@@ -62,7 +63,7 @@ public class Conditional : MonoBehaviour {
 	                GameObject.Destroy(obj);
 	                break;
 	            case Action.SetPower:
-	                (obj as GameObject).GetComponent<PELTALIN.Glass.VFX.BlendVFX>().SetPower(value);
+	                target.GetComponent<PELTALIN.Glass.VFX.BlendVFX>().SetPower(value);
 	                break;
 	
 	        }

@@ -192,13 +192,15 @@ namespace UnityEngine
 
 		static Object Load(string path, Type type)
 		{
+			if (Engine.assets.TryGetValue(path, out var a) && type.IsInstanceOfType(a))
+				return a;
 			if (type.IsAssignableFrom(typeof(TextAsset)))
 				foreach (var ext in new[] { ".txt", ".json", ".bytes" })
 				{
 					var file = Path.Combine(AppContext.BaseDirectory, "Resources", path + ext);
 					if (File.Exists(file)) return new TextAsset(File.ReadAllText(file)) { name = Path.GetFileName(path) };
 				}
-			return Engine.assets.TryGetValue(path, out var a) && type.IsInstanceOfType(a) ? a : null;
+			return null;
 		}
 
 		// The asset is there at once; like Unity's, the request reports done from the next frame on.

@@ -23,7 +23,9 @@ public class ActionTests
         Assert.False(ux.black_fader.activeSelf);
         Assert.Equal(0, ux.fading_count);
 
-        game.Do("click Entry/Menu/btn_enter_lobby; wait 6"); // after the fades: it works
+        game.Do("click Entry/Menu/btn_enter_lobby; wait 0.3"); // after the fades: it works, and the screen darkens
+        Assert.True(ux.black_fader.activeSelf && ux.black_fader_image.color.a > 0);
+        game.Do("wait 6");
         Assert.Equal("Intermission", Shown(ux)); // a first start greets before the lobby
     });
 

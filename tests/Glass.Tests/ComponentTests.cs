@@ -76,6 +76,8 @@ public class ComponentTests
 		var leaves = new[] { Obj("a", group, typeof(MeshRenderer)), Obj("b", Obj("c", group), typeof(MeshRenderer)) };
 		var all = When("all", Conditional.Condition.if_not_MOBILE, Conditional.Action.SetMaterial, group);
 		(all.material, all.recursive) = (source, true);
+		var byRenderer = Obj("byRenderer", host, typeof(MeshRenderer)).GetComponent<MeshRenderer>();
+		When("paint-renderer", Conditional.Condition.if_not_MOBILE, Conditional.Action.SetMaterial, byRenderer).material = source;
 		var doomed = When("doomed", Conditional.Condition.if_not_MOBILE, Conditional.Action.Destroy);
 		var powered = When("powered", Conditional.Condition.if_not_MOBILE, Conditional.Action.SetPower, null, typeof(BlendVFX));
 		powered.value = 0.8f;
@@ -93,6 +95,7 @@ public class ComponentTests
 		var shared = leaves[0].GetComponent<MeshRenderer>().material;
 		Assert.True(shared != source && shared.shader == source.shader);
 		Assert.Same(shared, leaves[1].GetComponent<MeshRenderer>().material);
+		Assert.True(byRenderer.material != source && byRenderer.material.shader == source.shader);
 		Assert.False(doomed.gameObject.activeSelf);
 		Engine.Frame();
 		Assert.True(doomed == null);

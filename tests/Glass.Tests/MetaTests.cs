@@ -5,6 +5,7 @@ using PELTALIN.Glass.Puzzle;
 using PELTALIN.Glass.VFX;
 using Steamworks;
 using UnityEngine;
+using UnityEngine.EventSystems;
 
 namespace Glass.Tests;
 
@@ -62,6 +63,10 @@ public class MetaTests
 		Assert.Equal(("DISHES_badge", "open", "open_spec"), (Badge("F1"), Badge("F2"), Badge("D1")));
 		Assert.True(Waypoint("F1").completed_obj.activeSelf && Waypoint("F2").invite_obj.activeSelf);
 		Assert.Contains("ProgressCount \"1/7\"", game.Do("show Lobby/Title"));
+		lobby.ribbon.DespawnCards();
+		game.Do("wait 0.1");
+		lobby.ribbon.SpawnAlreadyCompletedCards(); // placed from the start again
+		Assert.Equal(0, lobby.ribbon.container.GetChild(0).localPosition.x);
 
 		game.Do($"click {Globe}/Bulbs/F2/GlobeBulb(Clone); wait 3");
 		Assert.Equal(new Vector3(-300, -100, 0), Env.me.globe.globe_container.localPosition);
@@ -70,6 +75,12 @@ public class MetaTests
 		Assert.Equal(Cfg.me.FindPuzzle("TWINS").color, Env.me.fx_color.selectiveToColor);
 		Assert.True(lobby.clock_riddle_group.activeSelf && !lobby.clock_desc_group.activeSelf);
 
+		// A card drag that ends while interactions are blocked still ends: the card takes the click.
+		var card = lobby.ribbon.container.GetChild(0).GetComponent<CardHandler>();
+		card.OnBeginDrag(new PointerEventData());
+		Env.me.ux.fading_count++;
+		card.OnEndDrag(new PointerEventData());
+		Env.me.ux.fading_count--;
 		game.Do("click Lobby/Ribbon/Cards/PuzzleCard(Clone); wait 3");
 		Assert.Equal(Vector3.zero, Env.me.globe.globe_container.localPosition);
 		Assert.Equal("Dishes ", lobby.clock_name.text);
@@ -250,8 +261,11 @@ public class MetaTests
 	{
 		var game = new Game();
 		var env = Env.me;
-		game.Do("wait 3; click Entry/Menu/btn_show_options; click Options/dd_resolutions; click Options/btn_close_options; wait 1");
-		Assert.Equal((1366, 768), (Screen.width, Screen.height));
+		game.Do("wait 3; click Entry/Menu/btn_show_options");
+		var dropdown = Env.me.ux.options_screen.GetComponent<OptionsHandler>().dd_resolutions;
+		Assert.Equal("1920 x 1080 @ 60Hz", dropdown.options[dropdown.value].text); // the current mode is shown
+		game.Do("click Options/dd_resolutions; click Options/btn_close_options; wait 1");
+		Assert.Equal((2560, 1440), (Screen.width, Screen.height));
 		Assert.True(env == Env.me && env != null);
 		Assert.False(Env.me.ux.options_screen.activeSelf);
 	});

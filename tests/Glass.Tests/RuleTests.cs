@@ -157,6 +157,16 @@ public class RuleTests
 	});
 
 	[Fact]
+	public void Locale_ABlankCellFallsBackToEnglish_LaterCellsKeepTheirLocale() => Game.Isolated(() =>
+	{
+		Engine.RegisterAsset("Localization/Localization_i2", new TextAsset("KEY\ten\tfr\tde\r\nSTR_ONE\tOne\t\tEins\t\r\n"));
+		Localization.me.ChangeLocale("fr");
+		Assert.Equal("One", Localization.me.Localize("STR_ONE"));
+		Localization.me.ChangeLocale("de");
+		Assert.Equal("Eins", Localization.me.Localize("STR_ONE"));
+	});
+
+	[Fact]
 	public void FormatSpan_DashesMinutesHours() => Game.Isolated(() =>
 	{
 		Assert.Equal("--:--", Localization.me.FormatSpan(0));
@@ -281,5 +291,9 @@ public class RuleTests
 		evts.Emmit(Evt.none, "none");
 		evts.Emmit(Evt.btn_play_puzzle, "play");
 		Assert.Equal(new object[] { "play" }, seen);
+
+		// A second bus removes itself; the first stays the one reached.
+		new GameObject("Evts").AddComponent<Evts>();
+		Assert.Same(evts, Evts.me);
 	});
 }

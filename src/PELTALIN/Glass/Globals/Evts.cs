@@ -16,11 +16,11 @@ namespace PELTALIN.Glass.Globals
         
         void Awake()
         {
-            // A duplicate removes only itself, but the next line still runs, so the newer instance
-            // replaces me.
+            // A duplicate removes only itself and leaves me as it is.
             if (me != null)
             {
                 DestroyObject(this);
+                return;
             }
 
             me = this;

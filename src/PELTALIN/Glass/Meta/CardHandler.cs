@@ -204,14 +204,14 @@ public class CardHandler : MonoBehaviour, IPointerEnterHandler, IPointerExitHand
     }
 
     /// <summary>
-    /// If interactions are blocked when the drag ends, _dragging stays true and later clicks and
-    /// hovers stay ignored until the next drag ends.
+    /// A drag that began ends even while interactions are blocked, so later clicks and hovers are
+    /// taken again.
     /// </summary>
     public void OnEndDrag(PointerEventData eventData) {
         if (LobbyHandler.disabled)
             return;
         
-        if (!Env.me.ux.InteractionsAllowed())
+        if (!_dragging)
             return;
         _dragging = false;
         _ribbon.EndDragging();

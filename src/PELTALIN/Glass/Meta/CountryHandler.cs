@@ -54,19 +54,18 @@ public class CountryHandler : MonoBehaviour, IPointerEnterHandler, IPointerExitH
     }
     
     /// <summary>
-    /// Capitalises the first letter of each word and drops one trailing space. The result always
-    /// ends with a space. Empty input, or a double space that gives an empty word, throws an index
-    /// exception.
+    /// Capitalises the first letter of each word and drops one trailing space. The result ends
+    /// with a space unless the input has no words; empty words between spaces are dropped.
     /// </summary>
     public static string CapSentence(string str) {
         string result = string.Empty;
  
-        if (str[str.Length - 1] == ' ')
+        if (str.EndsWith(" "))
             str = str.Remove(str.Length - 1, 1);
  
         char[] delimiterChars = { ' ' };
  
-        string[] words = str.Split(delimiterChars);
+        string[] words = str.Split(delimiterChars, StringSplitOptions.RemoveEmptyEntries);
  
         for (int i = 0; i < words.Length; i++) {
             words[i] = words[i].Trim();
@@ -140,7 +139,7 @@ public class CountryHandler : MonoBehaviour, IPointerEnterHandler, IPointerExitH
 
     /// <summary>
     /// When there is no puzzle card, the key and shard strings keep their old values and only the
-    /// counter is cleared. UpdateSpecialBorder still reads pc, so a null card fails there.
+    /// counter is cleared; the special border then shows no nightmare mark.
     /// </summary>
     public void UpdatePartialStatus() {
         var pc = Env.me.meta.FindPuzzleByCountry(_country_tag);
@@ -171,7 +170,7 @@ public class CountryHandler : MonoBehaviour, IPointerEnterHandler, IPointerExitH
     void UpdateSpecialBorder() {
         var pc = Env.me.meta.FindPuzzleByCountry(_country_tag);
         
-        var nightmare = pc.completed_nightmare > 0;
+        var nightmare = pc != null && pc.completed_nightmare > 0;
         if (nightmare_orel != null)
             nightmare_orel.SetActive(nightmare);
     }

@@ -48,7 +48,7 @@ public class GlobeDragger : MonoBehaviour, IDragHandler, IBeginDragHandler, IEnd
     }
 
     public void OnEndDrag(PointerEventData eventData) {
-        if(!Env.me.ux.InteractionsAllowed())
+        if(!_dragging)
             return;
 
         _dragging = false;

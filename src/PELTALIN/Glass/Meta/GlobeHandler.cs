@@ -786,12 +786,12 @@ namespace PELTALIN.Glass.Meta
                     }
                 }
 
-                // With no outgoing roads nothing would decrement counter, so the finish callback
-                // and sound stop are called here directly.
-                if (counter == 0 && onFinishedAll != null)
+                // With no outgoing roads nothing would decrement counter, so the sound stop and
+                // the finish callback are called here directly.
+                if (counter == 0)
                 {
                     Env.me.sounds.StopSound("road_stepping");
-                    onFinishedAll();
+                    if (onFinishedAll != null) onFinishedAll();
                 }
             }, null, null);
         }

@@ -349,7 +349,7 @@ namespace PELTALIN.Glass.Meta
 			// cards.
 			foreach(var puzzle in _state.puzzles.ToArray())
 			{
-				CompletePuzzle(puzzle.puzzle_name, false, cheat: false);
+				CompletePuzzle(puzzle.puzzle_name, false, cheat: true);
 			}
 		}
 

@@ -80,8 +80,8 @@ namespace PELTALIN.Glass.Meta
 			var go = (GameObject)Instantiate(Resources.Load("PuzzleCard"));
 			go.transform.SetParent(container, false);
 			go.transform.localPosition = new Vector3(_indent, 0, 0);
-			// Cards sit at x = 0, spacing, 2*spacing, ... in the order they are added, and
-			// despawning does not reset this offset.
+			// Cards sit at x = 0, spacing, 2*spacing, ... in the order they are added; despawning
+			// starts again at 0.
 			_indent+=spacing;
 
 			go.transform.localScale = Vector3.one;
@@ -113,6 +113,7 @@ namespace PELTALIN.Glass.Meta
 		public void DespawnCards()
 		{
 			_cards.Clear();
+			_indent = 0;
 			// Destroy is deferred to the end of the frame, so childCount stays stable while this
 			// loop runs.
 			for(int i=0; i<container.childCount; i++)

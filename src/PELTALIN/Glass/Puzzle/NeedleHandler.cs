@@ -205,7 +205,7 @@ namespace PELTALIN.Glass.Puzzle {
 
         /// <summary>
         /// Wheel input is ignored while a shrink runs or a fragment is being dragged; the delta is
-        /// capped at EDGE_UP (1) only from above and scaled by 30 as if it were a screen drag.
+        /// capped to EDGE_DOWN..EDGE_UP (-1..1) and scaled by 30 as if it were a screen drag.
         /// </summary>
         public void OnScroll(PointerEventData eventData) {
             if (!Globals.Env.me.ux.InteractionsAllowed()) {
@@ -226,7 +226,7 @@ namespace PELTALIN.Glass.Puzzle {
             }
 
             StartScrollNeedle();
-            ScrollNeedle(new Vector3(0f, Mathf.Min(delta, EDGE_UP)) * 30f, false, mouse_wheel: true);
+            ScrollNeedle(new Vector3(0f, Mathf.Clamp(delta, EDGE_DOWN, EDGE_UP)) * 30f, false, mouse_wheel: true);
             EndScrollNeedle();
         }
 

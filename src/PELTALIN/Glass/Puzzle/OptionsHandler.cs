@@ -119,10 +119,12 @@ public class OptionsHandler : MonoBehaviour
         resolutions = Screen.resolutions.ToList();
         res_opts = resolutions.Select(i=>i.ToString()).ToList();
         dd_resolutions.AddOptions(res_opts);
-        // The text before '@' leaves out the refresh rate so the current mode can match any rate.
-        // The match e is computed but never used.
+        // The text before '@' leaves out the refresh rate so the current mode can match any rate;
+        // the match is selected, and a mode not in the list leaves the first one shown.
         string cur_res_without_rr = Screen.currentResolution.ToString().Split(new char[]{'@'})[0];
         string e = res_opts.FirstOrDefault(i=>i.StartsWith(cur_res_without_rr));
+        if (e != null)
+            dd_resolutions.value = res_opts.IndexOf(e);
 
 
         tg_fullscreen.isOn = Screen.fullScreen;

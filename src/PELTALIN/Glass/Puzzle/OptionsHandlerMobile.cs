@@ -40,8 +40,7 @@ public class OptionsHandlerMobile : MonoBehaviour
         
         sl_clarity.onValueChanged.AddListener(delegate{
             Env.me.options.SetClarity(sl_clarity.value, false);
-            // _cur_clarity is never assigned in this class, so it stays 0. Any nonzero slider
-            // value therefore marks clarity as changed.
+            // _cur_clarity is the stored clarity that UpdateAll loaded into the slider.
             if(_cur_clarity != sl_clarity.value){
                 _clarity_changed = true;
             }
@@ -84,6 +83,7 @@ public class OptionsHandlerMobile : MonoBehaviour
         tg_postfxs.isOn = Env.me.options.GetPostFXSettings();
         tg_antialiasing.isOn = Env.me.options.GetAASettings() > 0;
         tg_framerate_cap.isOn = Env.me.options.GetCapFramerate();
+        sl_clarity.value = _cur_clarity = Env.me.options.GetClarity();
 
         sl_music.value = Env.me.options.GetMusicVolume();
         sl_effects.value = Env.me.options.GetEffectsVolume();

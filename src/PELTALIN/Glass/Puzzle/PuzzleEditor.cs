@@ -32,7 +32,7 @@ namespace PELTALIN.Glass.Puzzle {
             // one.
             if (Input.GetKey(KeyCode.RightShift) && Input.GetKey(KeyCode.LeftShift) && Input.GetKey(KeyCode.A) && Input.GetKeyDown(KeyCode.L)) {
                 foreach (PuzzleCard p in Env.me.meta.GetPuzzles()) {
-                    Env.me.meta.CompletePuzzle(p.puzzle_name, false);
+                    Env.me.meta.CompletePuzzle(p.puzzle_name, false, cheat: true);
                     Env.me.lobby.ribbon.UpdateAllCardsOnCheat();
                 }
             }

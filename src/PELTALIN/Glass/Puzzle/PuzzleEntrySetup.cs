@@ -107,33 +107,24 @@ namespace PELTALIN.Glass.Puzzle {
         /// their defaults.
         /// </summary>
         public PuzzleEntrySetup CloneAsPlaceholder(string name, string country) {
-            return new PuzzleEntrySetup {
-                puzzle_name     = name,
-
-                assets = assets,
-                badge = badge,
-                badge_spr = badge_spr,
-                thumb = thumb,
-                thumb_spr = thumb_spr,
-                text = text,
-
-                color = color,
-
-                country_tag = country,
-
-                __difficulty = __difficulty,
-                
-                fragments = fragments,
-
-                __lobby_scale = __lobby_scale,
-
-                __ribbon_counter_shift = __ribbon_counter_shift,
-
-                theme = theme,
-
-                __ticks_ui_thumb_offset = __ticks_ui_thumb_offset,
-                __ticks_ui_thumb_scale = __ticks_ui_thumb_scale
-            };
+            var clone = CreateInstance<PuzzleEntrySetup>();
+            clone.puzzle_name = name;
+            clone.assets = assets;
+            clone.badge = badge;
+            clone.badge_spr = badge_spr;
+            clone.thumb = thumb;
+            clone.thumb_spr = thumb_spr;
+            clone.text = text;
+            clone.color = color;
+            clone.country_tag = country;
+            clone.__difficulty = __difficulty;
+            clone.fragments = fragments;
+            clone.__lobby_scale = __lobby_scale;
+            clone.__ribbon_counter_shift = __ribbon_counter_shift;
+            clone.theme = theme;
+            clone.__ticks_ui_thumb_offset = __ticks_ui_thumb_offset;
+            clone.__ticks_ui_thumb_scale = __ticks_ui_thumb_scale;
+            return clone;
         }
     }
 }

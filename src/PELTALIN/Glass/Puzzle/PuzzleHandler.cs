@@ -603,8 +603,8 @@ namespace PELTALIN.Glass.Puzzle
                 
             }
 
-            // The glass rect is built from the fragments on the first call and then kept, so it
-            // must come after all fragment handlers exist.
+            // The glass rect is built from the fragments on the first call for this puzzle and then
+            // kept until it is despawned, so it must come after all fragment handlers exist.
             Rect glassRect = GetGlassRelativeBounds();
             Texture2D blankFrag = _spawned_entry_assets.blank;
             GetVFX("Clock").main_tex = blankFrag;
@@ -808,6 +808,7 @@ namespace PELTALIN.Glass.Puzzle
             setup = null;
 
             _spawned_entry_assets = null;
+            _bounds_known = false;
 
             Env.me.ux.active_bums.Clear();
             

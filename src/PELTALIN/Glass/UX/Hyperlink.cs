@@ -39,8 +39,9 @@ namespace PELTALIN.Glass.UX
 			if (!Env.me.ux.InteractionsAllowed()) return;
 			if (_over) _text.color = highlight;
 			else _text.color = _normal;
-			// Requires Evts.me; unlike Button there is no fallback when it is missing.
-			Evts.me.Emmit (evt, evt_data);
+			// Requires Evts.me; unlike Button there is no fallback when it is missing. A release
+			// off the link emits nothing.
+			if (_over) Evts.me.Emmit (evt, evt_data);
 		}
 		
 		public void OnPointerEnter(UnityEngine.EventSystems.PointerEventData eventData) 

@@ -53,24 +53,25 @@ namespace PELTALIN.Glass.UX
 
 			for ( int i = 1; i < rows.Length; i++ )
 			{
-				// Dropping empty cells shifts later values left, so a blank translation puts the
-				// next value under the wrong locale.
-				string[] row = rows[i].Split( new string[] { "\t" }, StringSplitOptions.RemoveEmptyEntries);
+				// Cells keep their columns: a blank translation is skipped, so that locale falls
+				// back to English, and cells past the header's locales are ignored.
+				string[] row = rows[i].Split( new string[] { "\t" }, StringSplitOptions.None);
 				if ( row.Length <= 1 ) continue;
 				
 				string key = row[0];
-				for ( int j = 1; j < row.Length; j++ )
+				for ( int j = 1; j < row.Length && map.ContainsKey(j); j++ )
 				{
+					if ( row[j].Length == 0 ) continue;
 					string localeColumn = map[j];
 					string locale = row[j];
-					// The triple quote is collapsed first; running the double-quote replacement
-					// first would leave a different result.
-					locale = locale.Replace ("\"\"\"", "\""); // Excel CSV \" = \""\""
-					locale = locale.Replace ("\"\"", "\""); // Excel CSV "" = "\""
+					// The outer quotes are stripped first, so a quote that ends the text survives
+					// the collapsing below.
 					if ( locale.StartsWith( "\"" ) && locale.EndsWith( "\"" ) ) 
 					{
 						locale = locale.Substring(1, locale.Length - 2); // Excel CSV obedience
 					}
+					locale = locale.Replace ("\"\"\"", "\""); // Excel CSV \" = \""\""
+					locale = locale.Replace ("\"\"", "\""); // Excel CSV "" = "\""
 					// A duplicate key in the table makes Add throw.
 					_locales[localeColumn].Add(row[0], locale);
 				}
@@ -141,8 +142,8 @@ namespace PELTALIN.Glass.UX
 			var span = TimeSpan.FromSeconds(secs);
 			if (span.TotalHours >= 1) 
 			{
-				// DateTime wraps at 24 hours, so 25 hours displays as 01:00:00.
-				return new DateTime(span.Ticks).ToString("HH:mm:ss");
+				// The hours are the whole span's, so 25 hours displays as 25:00:00.
+				return ((int)span.TotalHours).ToString("00") + new DateTime(span.Ticks).ToString(":mm:ss");
 			}
 			else 
 			{

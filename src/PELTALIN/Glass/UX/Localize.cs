@@ -58,9 +58,9 @@ namespace PELTALIN.Glass.UX
 		}
 		
 		/// <summary>
-		/// Not Unity's OnDestroy; it only unsubscribes when called explicitly.
+		/// Unsubscribes from the locale event when the label is destroyed.
 		/// </summary>
-		public void Destroy( ) 
+		public void OnDestroy( ) 
 		{
 			Localization.me.onLocaleChanged -= LocalizeLabel;
 		}

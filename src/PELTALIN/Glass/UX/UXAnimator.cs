@@ -1163,11 +1163,9 @@ namespace PELTALIN.Glass.UX
                     black_fader_image.color = new Color(sc.r, sc.g, sc.b, black_fader_curve.Evaluate(a) * cap);
                 },
                 on_start: () => {
-                    // Only fades out of black switch the overlay on at start and off at the end. A
-                    // fade to black leaves it active, and the next fade out turns it off.
-                    if (direction == FadeDirection.Out__FromBlack) {
-                        black_fader.SetActive(true);
-                    }
+                    // Every fade switches the overlay on at start; only fades out of black switch
+                    // it off at the end, so a fade to black leaves it active.
+                    black_fader.SetActive(true);
                 },
                 on_finish: () => {
                     if (direction == FadeDirection.Out__FromBlack) {
