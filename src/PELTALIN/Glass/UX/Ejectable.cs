@@ -42,10 +42,10 @@ namespace PELTALIN.Glass.UX
 			{
 			// The vector points from the inside position toward the ejected position, so Up uses a
 			// negative y.
-			case EjectDirection.Up: _direction = (Vector2)new Vector2(0, -1); break;
-			case EjectDirection.Down: _direction = (Vector2)new Vector2(0, +1); break;
-			case EjectDirection.Left: _direction = (Vector2)new Vector2(-1, 0); break;
-			case EjectDirection.Right: _direction = (Vector2)new Vector2(+1, 0); break;
+			case EjectDirection.Up: _direction = new Vector2(0, -1); break;
+			case EjectDirection.Down: _direction = new Vector2(0, +1); break;
+			case EjectDirection.Left: _direction = new Vector2(-1, 0); break;
+			case EjectDirection.Right: _direction = new Vector2(+1, 0); break;
 			// Scaling modes offset the scale, e.g. distance 0.5 with Outside starts at scale 0.5
 			// below the inside scale.
 			case EjectDirection.Outside: _direction = new Vector3(-1, -1, -1); _scaling = true; break;

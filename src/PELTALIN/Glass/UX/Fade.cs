@@ -11,7 +11,7 @@ namespace PELTALIN.Glass.UX
 		Action _after;
 		FadeDirection _direction;
 		float _time;
-		float _started0;
+		float _delay_started;
 		float _started;
 		float _delay;
 		bool _inited;
@@ -39,7 +39,7 @@ namespace PELTALIN.Glass.UX
 				_before( );
 			}
 
-			_started0 = Time.time;
+			_delay_started = Time.time;
 
 			Env.me.OnUpdate += Update;
 
@@ -56,7 +56,7 @@ namespace PELTALIN.Glass.UX
 			// Zero means the delay has not yet elapsed; the real start time is latched once.
 			if ( _started == 0 )
 			{
-				if ( Time.time - _started0 >= _delay )
+				if ( Time.time - _delay_started >= _delay )
 				{
 					_started = Time.time;
 				}

@@ -63,17 +63,17 @@ namespace PELTALIN.Glass.UX
 				{
 					if ( row[j].Length == 0 ) continue;
 					string localeColumn = map[j];
-					string locale = row[j];
+					string translation = row[j];
 					// The outer quotes are stripped first, so a quote that ends the text survives
 					// the collapsing below.
-					if ( locale.StartsWith( "\"" ) && locale.EndsWith( "\"" ) ) 
+					if ( translation.StartsWith( "\"" ) && translation.EndsWith( "\"" ) ) 
 					{
-						locale = locale.Substring(1, locale.Length - 2); // Excel CSV obedience
+						translation = translation.Substring(1, translation.Length - 2); // Excel CSV obedience
 					}
-					locale = locale.Replace ("\"\"\"", "\""); // Excel CSV \" = \""\""
-					locale = locale.Replace ("\"\"", "\""); // Excel CSV "" = "\""
+					translation = translation.Replace ("\"\"\"", "\""); // Excel CSV \" = \""\""
+					translation = translation.Replace ("\"\"", "\""); // Excel CSV "" = "\""
 					// A duplicate key in the table makes Add throw.
-					_locales[localeColumn].Add(row[0], locale);
+					_locales[localeColumn].Add(key, translation);
 				}
 			}
 		}
@@ -127,8 +127,7 @@ namespace PELTALIN.Glass.UX
 			}
 			else 
 			{
-				string final = _locales[_locale][string_id];
-				return final;
+				return _locales[_locale][string_id];
 			}
 		}
 

@@ -42,12 +42,12 @@ namespace PELTALIN.Glass.UX
 			// Half the height difference between the two cameras, as a fraction of the screen, is
 			// the band where the UI camera extends past the world camera.
 			var screenHeight = uiCam.rect.height * App.Screen_height;
-			var tankViewHeight = worldCam.rect.height * App.Screen_height;
-			var uiCamMissing = ( screenHeight - tankViewHeight ) / 2 / App.Screen_height;
+			var worldViewHeight = worldCam.rect.height * App.Screen_height;
+			var uiCamMissing = ( screenHeight - worldViewHeight ) / 2 / App.Screen_height;
 			
 			var screenWidth = uiCam.rect.width * App.Screen_width;
-			var tankViewWidth = worldCam.rect.width * App.Screen_width;
-			var uiCamMissingWidth = ( screenWidth - tankViewWidth ) / 2 / App.Screen_width;
+			var worldViewWidth = worldCam.rect.width * App.Screen_width;
+			var uiCamMissingWidth = ( screenWidth - worldViewWidth ) / 2 / App.Screen_width;
 			
 			var viewportPoint = uiCam.WorldToViewportPoint( uiTransform.uiPosition );
 			// Remaps a UI viewport point into the world camera's viewport, e.g. UI height 1 with
@@ -59,10 +59,10 @@ namespace PELTALIN.Glass.UX
 			
 			var worldPoint = worldCam.ViewportToWorldPoint( viewportPoint );
 			
-			var transform = _spawns[key];
-			transform.position = (Vector3)worldPoint;
+			var spawn = _spawns[key];
+			spawn.position = worldPoint;
 			// Uniform scale is taken directly from the provider with no camera correction.
-			transform.localScale = new Vector3(uiTransform.uiScale, uiTransform.uiScale, uiTransform.uiScale);
+			spawn.localScale = new Vector3(uiTransform.uiScale, uiTransform.uiScale, uiTransform.uiScale);
 		}
 		
 		public void SetVisible( object key, bool visible )

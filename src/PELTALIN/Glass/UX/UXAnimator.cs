@@ -68,7 +68,7 @@ namespace PELTALIN.Glass.UX
         const float INTRO_FADE_TIME = 1.1f;
         const float QUICK_FADE_TIME = 1.1f;
         const float BLACK_PAUSE = 0.3f;
-        const float BLACK_PAUSE_PERF_MEASURE = 0.3f * 5;
+        const float BLACK_PAUSE_PERF_MEASURE = BLACK_PAUSE * 5;
 
         public EntryHandler entry_handler;
         public Camera clock_camera;
@@ -121,7 +121,7 @@ namespace PELTALIN.Glass.UX
                 // The first entry, before chapter "I" has been passed, goes through the welcome
                 // intermission and reports game_Began. SKIP_INTRO sends even a first entry
                 // straight to the lobby.
-                if (!Env.me.meta.HasChapter("I") && !App.SKIP_INTRO) {
+                if (!Env.me.meta.HasChapter(MetaHandler.CHAPTER_WELCOME) && !App.SKIP_INTRO) {
 
                     GameAnalytics.CustomEvent("game_Began", new Dictionary<string, object>());
 
