@@ -158,8 +158,7 @@ namespace PELTALIN.Glass.Puzzle {
 			// compute actual world height after scale fix:
 			_origin_w_height = Mathf.Max(_bounds.size.y * _transform.lossyScale.x, _bounds.size.x * _transform.lossyScale.x);
 
-			var tfm = this.transform;
-			_meshr_outline = tfm.GetChild(0).GetComponent<MeshRenderer>();
+			_meshr_outline = this.transform.GetChild(0).GetComponent<MeshRenderer>();
 
 			SimplifyMesh(_meshr);
 			SimplifyMesh(_meshr_outline);
@@ -265,15 +264,15 @@ namespace PELTALIN.Glass.Puzzle {
 			// Anchored fragments start without any rotation shift.
 			this.rot_shift = 0;
 			// hmm, we change mesh which is shared... risk of shared mesh bugs?
-			var new_vertices = anchor.GetComponent<MeshFilter>().mesh;
-			var bounds = new_vertices.bounds;
-			var vertices = new_vertices.vertices;
+			var anchor_mesh = anchor.GetComponent<MeshFilter>().mesh;
+			var bounds = anchor_mesh.bounds;
+			var vertices = anchor_mesh.vertices;
 
 			for (var i = 0; i < vertices.Length; ++i) {
 				vertices[i] = (vertices[i] - bounds.center) * GetGameScaleAdjust() * 1f;
 			}
-			new_vertices.vertices = vertices;
-			new_vertices.RecalculateBounds();
+			anchor_mesh.vertices = vertices;
+			anchor_mesh.RecalculateBounds();
 
 			var diff = _prev_bounds_center - bounds.center;
 			diff.z = 0;
@@ -556,7 +555,7 @@ namespace PELTALIN.Glass.Puzzle {
 			Env.me.sounds.PlaySound("glass_drag");
 			var overbum = false;
 			Vector3 rwpos = new Vector3();
-			var forced = false;
+			var hold_dragging_pos = false;
 			_something_in_drag = true;
 			// The pick-up animation turns the fragment to its target rotation, including any
 			// Nightmare shift. _booming is cleared only once it finishes.
@@ -564,7 +563,7 @@ namespace PELTALIN.Glass.Puzzle {
 				SetOnDragMaterials();
 			}, (_) => {
 				_booming = false;
-			}, ZoomDirection.In, dont_rotate: false, hold_dragging_pos: forced);
+			}, ZoomDirection.In, dont_rotate: false, hold_dragging_pos: hold_dragging_pos);
 
 			_needleHandler.InterruptScrolling();
 			// Position and local rotation are saved before dragging starts, because a failed drop
@@ -653,9 +652,9 @@ namespace PELTALIN.Glass.Puzzle {
 					_booming = true;
 					Env.me.sounds.PlaySound("glass_error");
 					Env.me.puzzle.EndFragmentDrag(this);
-					_bumer.Run(_before_drag_rotation, FRAGMENT_DRAG_RETURN_TIME, true /* boomerang to origin */, _before_drag_rwpos, (o2) => {
+					_bumer.Run(_before_drag_rotation, FRAGMENT_DRAG_RETURN_TIME, true /* boomerang to origin */, _before_drag_rwpos, (_) => {
 						SetOnNeedleMaterials();
-					}, (o2) => {
+					}, (_) => {
 						SetLayer(_needleHandler.fragmentsLayer);
 						_puzzleHandler.ShowVFXOnFragmentReturn(this);
 						EnableDrifting();
@@ -671,7 +670,7 @@ namespace PELTALIN.Glass.Puzzle {
 					Env.me.tutorial.Handle_FragmentStick(_anchor != null);
 					Env.me.puzzle.EndFragmentDrag(this);
 					// The stick animation flies to the completed spot at the carrier's depth.
-					_completedWorldPosition.z = ((Component)_needleHandler).transform.position.z;
+					_completedWorldPosition.z = _needleHandler.transform.position.z;
 
 					_bumer.Run(_origin_w_rotation, FRAGMENT_DRAG_STICK_TIME, true /* boomerang to origin */, _completedWorldPosition,
 						(_) => {

@@ -256,7 +256,7 @@ namespace PELTALIN.Glass.Puzzle {
 
             FinalizeAllFragmentBumerangs();
 
-            Vector2 delta = new Vector3(eventDelta.x, eventDelta.y);
+            Vector2 delta = eventDelta;
             if (opposite) {
                 delta = -delta;
             }
@@ -359,9 +359,7 @@ namespace PELTALIN.Glass.Puzzle {
         }
 
         public bool IsSticked() {
-            int fragments_c = FragmentsCountOnScreen();
-
-            if (fragments_c == _fragments.Count) {
+            if (FragmentsCountOnScreen() == _fragments.Count) {
                 return true;
             }
 
@@ -587,17 +585,17 @@ namespace PELTALIN.Glass.Puzzle {
         /// buffer2 is given equal source and target so it stays put.
         /// </summary>
         private void SoftBalance() {
-            Vector3 baffle_center_bin = _transform.position + container.localPosition + new Vector3(0f, _cape_bottom + (_cape_top - _cape_bottom) / 2f, 0f);
+            Vector3 strip_center = _transform.position + container.localPosition + new Vector3(0f, _cape_bottom + (_cape_top - _cape_bottom) / 2f, 0f);
             Vector3 needle_center = _transform.position + new Vector3(0f, worldHeight / 2f, 0f);
 
-            float dist = (needle_center - baffle_center_bin).y;
+            float dist = (needle_center - strip_center).y;
 
             _cape_top += dist;
             _cape_bottom += dist;
 
-            buffer1.position = baffle_center_bin;
+            buffer1.position = strip_center;
 
-            _shrink.sourcePosition1 = baffle_center_bin;
+            _shrink.sourcePosition1 = strip_center;
             _shrink.targetPosition1 = needle_center;
 
             _shrink.sourcePosition2 = buffer2.position;

@@ -342,8 +342,8 @@ public class Options : MonoBehaviour
         // switched back on.
         object[] spots = Resources.FindObjectsOfTypeAll(typeof(SpotlightVFX));
         
-        foreach (var go in spots){
-            ((SpotlightVFX)go).gameObject.SetActive(enabled);
+        foreach (var spot in spots){
+            ((SpotlightVFX)spot).gameObject.SetActive(enabled);
         }
     }
 

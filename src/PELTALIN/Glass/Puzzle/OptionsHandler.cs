@@ -43,8 +43,7 @@ public class OptionsHandler : MonoBehaviour
             // from UpdateAll has not changed since. Only the targets are recorded here and nothing
             // is applied.
             if(dd_resolutions.value < Screen.resolutions.Length){
-                var res = Screen.resolutions[dd_resolutions.value];
-                _target_resolution = res;
+                _target_resolution = Screen.resolutions[dd_resolutions.value];
                 _resultion_changed = true;
              }
         });
@@ -122,9 +121,9 @@ public class OptionsHandler : MonoBehaviour
         // The text before '@' leaves out the refresh rate so the current mode can match any rate;
         // the match is selected, and a mode not in the list leaves the first one shown.
         string cur_res_without_rr = Screen.currentResolution.ToString().Split(new char[]{'@'})[0];
-        string e = res_opts.FirstOrDefault(i=>i.StartsWith(cur_res_without_rr));
-        if (e != null)
-            dd_resolutions.value = res_opts.IndexOf(e);
+        string match = res_opts.FirstOrDefault(i=>i.StartsWith(cur_res_without_rr));
+        if (match != null)
+            dd_resolutions.value = res_opts.IndexOf(match);
 
 
         tg_fullscreen.isOn = Screen.fullScreen;

@@ -169,12 +169,12 @@ namespace PELTALIN.Glass.Puzzle
                 // Rotating a dragged fragment is possible only on Nightmare.
                 if (SpawnedPuzzle().diff == Diff.Nightmare)
                 {
-                    float sc = Input.GetAxis("Mouse ScrollWheel");
-                    if (sc != 0)
+                    float scroll = Input.GetAxis("Mouse ScrollWheel");
+                    if (scroll != 0)
                     {
                         // Each scroll step rotates by one unit, with the direction opposite to the
                         // wheel's sign.
-                        dragging.AddRotation(-1 * Math.Sign(sc));
+                        dragging.AddRotation(-1 * Math.Sign(scroll));
                     }
                 
                     // A key press rotates once, then waits 0.25 s. While the key is held after
@@ -460,11 +460,11 @@ namespace PELTALIN.Glass.Puzzle
                 // Every kept fragment needs a child of the same name under "Outlines". The outline
                 // is reparented under the fragment and pushed 0.01 along z. The "_outline" suffix
                 // keeps a later Find by the bare name from matching it.
-                var s = sketches.Find(fragment.name);
-                s.parent = fragment.transform;
-                Vector3 sp = s.transform.position; sp.z += 0.01F;
-                s.transform.position = sp;
-                s.name += "_outline";
+                var outline = sketches.Find(fragment.name);
+                outline.parent = fragment.transform;
+                Vector3 outlinePos = outline.transform.position; outlinePos.z += 0.01F;
+                outline.transform.position = outlinePos;
+                outline.name += "_outline";
 
                 // The drag handle is an empty child with an identity local transform, so it starts
                 // exactly at the fragment's pivot.
@@ -499,9 +499,9 @@ namespace PELTALIN.Glass.Puzzle
                     meshRen.material = GetVFXMaterial("Clock");
                 }
 
-                var p3 = blank.transform.position;
-                p3.z = fragmentsDepth;
-                blank.transform.position = p3;
+                var blankPos = blank.transform.position;
+                blankPos.z = fragmentsDepth;
+                blank.transform.position = blankPos;
             }
             
             //preconfigure fragments overlay
@@ -533,16 +533,16 @@ namespace PELTALIN.Glass.Puzzle
                     anchor.transform.localScale *= 1.3f;
                     anchor2.transform.localScale *= 1.3f;
 
-                    foreach (var anchorxx in new []{anchor, anchor2})
+                    foreach (var anchorCopy in new []{anchor, anchor2})
                     {
-                        RotationVFX rotator = anchorxx.AddComponent<RotationVFX>();
+                        RotationVFX rotator = anchorCopy.AddComponent<RotationVFX>();
                         rotator.velocity = ANCHOR_ROTATION_VELOCITY;
                         rotator.global_throttle_resist_ratio = 0;
-                        MeshRenderer meshRenderer = anchorxx.GetComponent<MeshRenderer>();
+                        MeshRenderer meshRenderer = anchorCopy.GetComponent<MeshRenderer>();
                         meshRenderer.material = anchor_material;
                         // Reading MeshFilter.mesh gives this object its own mesh instance, so the
                         // vertex and UV edits below do not touch the shared asset.
-                        Mesh mesh = anchorxx.GetComponent<MeshFilter>().mesh;
+                        Mesh mesh = anchorCopy.GetComponent<MeshFilter>().mesh;
                         Vector3[] vertices = mesh.vertices;
                         var bounds = mesh.bounds;
                         
@@ -550,21 +550,21 @@ namespace PELTALIN.Glass.Puzzle
                         // become offsets from the bounds centre, scaled by ANCHOR_SCALE, with z
                         // kept. The object is then moved by 100 times the bounds centre, minus its
                         // current local position, with the local z restored.
-                        if (anchorxx == anchor) //radar scale and repos factor
+                        if (anchorCopy == anchor) //radar scale and repos factor
                         {
                             //adjust bounds
-                            var z = anchorxx.transform.localPosition.z;
+                            var z = anchorCopy.transform.localPosition.z;
                             for (int j = 0; j < 4; j++)
                             {
                                 var dist = (bounds.center - vertices[j]) * ANCHOR_SCALE;
                                 vertices[j] = new Vector3(dist.x, dist.y, vertices[j].z);
                             }
-                            var pos = (bounds.center * 100) - anchorxx.transform.localPosition;
-                            anchorxx.transform.localPosition = new Vector3(pos.x, pos.y, z);
+                            var pos = (bounds.center * 100) - anchorCopy.transform.localPosition;
+                            anchorCopy.transform.localPosition = new Vector3(pos.x, pos.y, z);
 
                             if (single_anchoring)
                             {
-                                anchorxx.SetActive(false);
+                                anchorCopy.SetActive(false);
                             }
                         }
 
@@ -581,11 +581,11 @@ namespace PELTALIN.Glass.Puzzle
                         mesh.RecalculateBounds();
                     }
                 
-                    var p1 = anchor.transform.position;
+                    var anchorPos = anchor.transform.position;
                     // Example: with a fragments depth of 4.8, the anchor ends at z = 4.7, one
                     // shift away from the blanks.
-                    p1.z = fragmentsDepth - TOP_FRAGMENT_DEPTH_SHIFT;
-                    anchor.transform.position = p1;
+                    anchorPos.z = fragmentsDepth - TOP_FRAGMENT_DEPTH_SHIFT;
+                    anchor.transform.position = anchorPos;
 
                     if (null != _setup.anchors)
                     {
@@ -606,8 +606,7 @@ namespace PELTALIN.Glass.Puzzle
             // The glass rect is built from the fragments on the first call for this puzzle and then
             // kept until it is despawned, so it must come after all fragment handlers exist.
             Rect glassRect = GetGlassRelativeBounds();
-            Texture2D blankFrag = _spawned_entry_assets.blank;
-            GetVFX("Clock").main_tex = blankFrag;
+            GetVFX("Clock").main_tex = _spawned_entry_assets.blank;
             GetVFX("Clock").gloss_map = _spawned_entry_assets.gloss;
             GetVFX("Clock").Reset();
 
@@ -684,14 +683,14 @@ namespace PELTALIN.Glass.Puzzle
             anchored_fragments = anchored_fragments.Except(fragment_prepositions);
             other_fragments = other_fragments.Except(fragment_prepositions);
             
-            int rand = 4;
+            int needleCount = 4;
             int dst = 0;
             foreach (var frg in anchored_fragments)
             {
                 // Names listed in the setup's prepositions are never put on a needle.
                 if (!_setup.prepositions.Contains(frg.name))
                 {
-                    needles[dst++ % rand].AssignFragment(frg);
+                    needles[dst++ % needleCount].AssignFragment(frg);
                 }
             }
             
@@ -699,7 +698,7 @@ namespace PELTALIN.Glass.Puzzle
             {
                 if (!_setup.prepositions.Contains(frg.name))
                 {
-                    needles[dst++ % rand].AssignFragment(frg);
+                    needles[dst++ % needleCount].AssignFragment(frg);
                 }
             }
             
