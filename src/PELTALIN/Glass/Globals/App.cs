@@ -190,18 +190,17 @@ namespace PELTALIN.Glass.Globals
         /// </summary>
         public static float AspectFactor()
         {
-            const float a = 16f / 9f;
-            const float b = 2f / 1.6f;
+            const float widest = 16f / 9f;
+            const float narrowest = 2f / 1.6f;
 
             var asp = Aspect();
-            if(asp >= a)
+            if(asp >= widest)
                 return 1f;
 
-            if(asp <= b)
+            if(asp <= narrowest)
                 return 0f;
 
-            var f = (asp - b)/(a - b);
-            return f;
+            return (asp - narrowest)/(widest - narrowest);
         }
 
         private static string ResolveMainSceneToLoad(AspectRange aspect)

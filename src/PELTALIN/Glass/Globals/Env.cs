@@ -220,7 +220,7 @@ namespace PELTALIN.Glass.Globals
         {
             // The file name joins the Steam ID with the save version, so each account and each
             // version gets its own save.
-            return Path.Combine(GetLocalSaveDataFolder(), (SteamUser.GetSteamID() + SaveVersion() + ".sav").ToString());
+            return Path.Combine(GetLocalSaveDataFolder(), SteamUser.GetSteamID() + SaveVersion() + ".sav");
         }
 
         #region 'old_save'
@@ -290,9 +290,8 @@ namespace PELTALIN.Glass.Globals
             for(int i = 0; i < b.Length; i++)
             {
                 var v = b[i];
-                byte bit = 0xff;
-                byte tmp = (byte)(v ^ bit);
-                b[i] = tmp;
+                byte mask = 0xff;
+                b[i] = (byte)(v ^ mask);
             }
 
             return b;
@@ -306,9 +305,8 @@ namespace PELTALIN.Glass.Globals
             for (int i = 0; i < raw.Length; i++)
             {
                 var v = raw[i];
-                byte bit = 0xff;
-                byte tmp = (byte)(v ^ bit);
-                raw[i] = tmp;
+                byte mask = 0xff;
+                raw[i] = (byte)(v ^ mask);
             }
 
             return ASCIIEncoding.ASCII.GetString(raw);

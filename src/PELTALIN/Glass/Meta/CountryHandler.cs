@@ -111,8 +111,8 @@ public class CountryHandler : MonoBehaviour, IPointerEnterHandler, IPointerExitH
     /// that slot so UpdateStatus can tint the same label.
     /// </summary>
     private void UpdateLabelWithProperPosition(string s) {
-        var cc = Env.me.meta.FindPuzzleByCountry(_country_tag);
-        var index = cc.Setup().map_angle;
+        var pc = Env.me.meta.FindPuzzleByCountry(_country_tag);
+        var index = pc.Setup().map_angle;
         for (int i = 0; i < country_labels.Length; ++i) {
             var active = i == index;
             country_labels[i].gameObject.SetActive(active);
@@ -145,8 +145,7 @@ public class CountryHandler : MonoBehaviour, IPointerEnterHandler, IPointerExitH
         var pc = Env.me.meta.FindPuzzleByCountry(_country_tag);
         var cc = Cfg.me.FindCountry(_country_tag);
         if(pc != null) {
-            var counted = pc.last_sticked[pc.diff].Count > 0;
-            if(counted)
+            if(pc.last_sticked[pc.diff].Count > 0)
                 _counter_label = "<color=#FEB54F>" + pc.last_sticked[pc.diff].Count + "</color>" + "/" + pc.last_total;
             else
                 _counter_label = string.Empty;
@@ -250,7 +249,7 @@ public class CountryHandler : MonoBehaviour, IPointerEnterHandler, IPointerExitH
         }
 
         PuzzleCard pc = Env.me.meta.FindPuzzleByCountry(_country_tag);
-        PuzzleEntrySetup pc2 = Cfg.me.FindPuzzle(pc.puzzle_name);
+        PuzzleEntrySetup setup = Cfg.me.FindPuzzle(pc.puzzle_name);
     }
 
     /// <summary>
@@ -275,17 +274,17 @@ public class CountryHandler : MonoBehaviour, IPointerEnterHandler, IPointerExitH
             })).Start();
         
         if (bs == MetaHandler.BadgeStatus.Open && invite_obj != null) {
-            var n = invite_obj.gameObject;
-            n.SetActive(true);
-            var anim = n.GetComponent<ScaleTween>();
+            var invite = invite_obj.gameObject;
+            invite.SetActive(true);
+            var anim = invite.GetComponent<ScaleTween>();
             // Starting at 20x scale and alpha 0 makes the invite shrink and fade into place.
-            n.transform.GetComponent<RectTransform>().localScale = Vector3.one * 20f;
+            invite.transform.GetComponent<RectTransform>().localScale = Vector3.one * 20f;
             anim.Reset();
             anim.Tween("Unveil");
             
-            var anim2 = n.GetComponent<AlphaTween>();
-            anim2.ResetTo(0);
-            anim2.Tween("Unveil");
+            var alpha_anim = invite.GetComponent<AlphaTween>();
+            alpha_anim.ResetTo(0);
+            alpha_anim.Tween("Unveil");
         }
 
         if (bs == MetaHandler.BadgeStatus.Complete) {
@@ -302,9 +301,9 @@ public class CountryHandler : MonoBehaviour, IPointerEnterHandler, IPointerExitH
                     anim.Reset();
                     anim.Tween("Unveil");
                     
-                    var anim2 = completed_obj.GetComponent<AlphaTween>();
-                    anim2.ResetTo(0);
-                    anim2.Tween("Unveil");
+                    var alpha_anim = completed_obj.GetComponent<AlphaTween>();
+                    alpha_anim.ResetTo(0);
+                    alpha_anim.Tween("Unveil");
                     })
                 ).Start();
         }

@@ -90,7 +90,7 @@ public class EntryHandler : MonoBehaviour {
     public void UpdateContent() {
         dlc_ads_plate.SetActive(!Env.me.IsAllDlcInstalled());
         
-        continue_label.text = Env.me.meta.HasChapter("I") ? "STR_ENTER_CONTINUE" : "STR_ENTER_BEGIN";
+        continue_label.text = Env.me.meta.HasChapter(MetaHandler.CHAPTER_WELCOME) ? "STR_ENTER_CONTINUE" : "STR_ENTER_BEGIN";
 
         foreach (var b in _badges) {
             var name = b.Key;

@@ -298,18 +298,18 @@ namespace PELTALIN.Glass.Meta
                 {
                     name = name.Replace("c_", string.Empty);
 
-                    var PUZZLE = Cfg.me.puzzles_cfg.FirstOrDefault(i => i.country_tag == name);
+                    var puzzle = Cfg.me.puzzles_cfg.FirstOrDefault(i => i.country_tag == name);
                     
                     // A missing puzzle is only logged; the Required_OR call below then reads a
-                    // null PUZZLE.
-                    if (PUZZLE == null)
+                    // null puzzle.
+                    if (puzzle == null)
                     {   
                         Debug.LogError("Can't find puzzle with country: " + name);
                     }
 
-                    if (PUZZLE.Required_OR() != null && PUZZLE.Required_OR().Count > 0)
+                    if (puzzle.Required_OR() != null && puzzle.Required_OR().Count > 0)
                     {
-                        foreach (var required_tag in PUZZLE.Required_OR())
+                        foreach (var required_tag in puzzle.Required_OR())
                         {
                             var road = new GameObject("r_" + required_tag + "_" + name, typeof(RectTransform));
                             road.transform.SetParent(RoadsRoot);
@@ -326,7 +326,7 @@ namespace PELTALIN.Glass.Meta
                             {
                                 var point = new GameObject("Point " + (rcounter++), typeof(RectTransform));
                                 point.transform.SetParent(road.transform);
-                                point.transform.localPosition = req + ((pos - req).normalized * ((float)i) * 10f);
+                                point.transform.localPosition = req + ((pos - req).normalized * i * 10f);
                                 point.transform.localScale = Vector3.one;
                             }
                         }
@@ -369,7 +369,7 @@ namespace PELTALIN.Glass.Meta
                     
                     // "CMASTER" always gets the master prefab; other locations use the big prefab
                     // when their country size is positive.
-                    GameObject element = name == "CMASTER" ? (GameObject) Instantiate(Resources.Load("GlobeBulbMaster"+dlc))
+                    GameObject element = name == MetaHandler.MASTER_COUNTRY_NAME ? (GameObject) Instantiate(Resources.Load("GlobeBulbMaster"+dlc))
                         : Cfg.me.FindCountry(name).size > 0 ? (GameObject) Instantiate(Resources.Load("GlobeBulbBig"+dlc))
                             : (GameObject) Instantiate(Resources.Load("GlobeBulb"+dlc));
                     element.transform.SetParent(node, false);
@@ -535,8 +535,8 @@ namespace PELTALIN.Glass.Meta
 
         private bool ResolveRoadAttrs(string from, string to, out Color color, out float scale, out Texture2D tex)
         {
-            // actual reports whether the road is visible; only HaveNoDLC sets it false.
-            var actual = true;
+            // visible reports whether the road is visible; only HaveNoDLC sets it false.
+            var visible = true;
             switch (ResolveRoadStatus(from, to))
             {
                     case RoadStatus.Default:
@@ -548,7 +548,7 @@ namespace PELTALIN.Glass.Meta
                         color = road_default_color;
                         scale = road_default_scale;
                         tex = road_default;
-                        actual = true;
+                        visible = true;
                         break;
                     case RoadStatus.Invite:
                         color = road_invite_color;
@@ -564,13 +564,13 @@ namespace PELTALIN.Glass.Meta
                         color = road_disabled_color;
                         scale = road_disabled_scale;
                         tex = road_disabled;
-                        actual = false;
+                        visible = false;
                         break;
                     default:
                         throw new Exception("Invalid operatoin");
             }
 
-            return actual;
+            return visible;
         }
 
         enum RoadStatus
@@ -759,13 +759,13 @@ namespace PELTALIN.Glass.Meta
                 var counter = 0;
                 var counter_roads = 0;
                 Env.me.sounds.PlaySound("road_stepping");
-                foreach (var CP in Cfg.me.puzzles_cfg)
+                foreach (var puzzle in Cfg.me.puzzles_cfg)
                 {
                     var valid = true;
-                    if (CP.Required_OR() != null && CP.Required_OR().Any(i => i == country_tag) && valid)
+                    if (puzzle.Required_OR() != null && puzzle.Required_OR().Any(i => i == country_tag) && valid)
                     {
                         var from = country_tag;
-                        var to = CP.country_tag;
+                        var to = puzzle.country_tag;
                         counter++;
                         counter_roads++;
                         UpdateRoadAnimated(from + "_" + to, 0.07f, c =>
@@ -782,7 +782,7 @@ namespace PELTALIN.Glass.Meta
                                 }
                             }, null);
 
-                        }, CP.country_tag, 0.35f);
+                        }, puzzle.country_tag, 0.35f);
                     }
                 }
 
@@ -934,8 +934,7 @@ namespace PELTALIN.Glass.Meta
         
         private float GetMobileZoom()
         {
-            var mult = 1.35f;
-            return mult; 
+            return 1.35f;
         }
         
         private void SetGlobeScale(float scale)
@@ -1018,9 +1017,9 @@ namespace PELTALIN.Glass.Meta
                 }
             }
 
-            var ff = _positions.countries.FirstOrDefault(c => c.tag == countryTag);
+            var entry = _positions.countries.FirstOrDefault(c => c.tag == countryTag);
 
-            if (ff != null) return ff.position;
+            if (entry != null) return entry.position;
 
             // Tags without a stored entry get no offset.
             return Vector3.zero;

@@ -307,7 +307,7 @@ namespace PELTALIN.Glass.Meta
 			reward_keys.SetActive(country_keys > 0);
 			reward_shards.SetActive(country_shards > 0);
 			reward_counter.text = (country_keys + country_shards).ToString();
-			reward_plate.SetActive(card.Country().country_tag != "CMASTER" && (country_keys + country_shards) > 0);
+			reward_plate.SetActive(card.Country().country_tag != MetaHandler.MASTER_COUNTRY_NAME && (country_keys + country_shards) > 0);
 
 			if (card.completed_normal > 0)
 			{
@@ -411,8 +411,7 @@ namespace PELTALIN.Glass.Meta
 			PuzzleEntrySetup entry = Env.me.meta.FindPuzzleByCard(card);
 			if (!App.AsyncAssets())
 			{
-				var assets = entry.assets;
-				UpdateClockInstantlyImpl(card, entry, assets);				
+				UpdateClockInstantlyImpl(card, entry, entry.assets);				
 			}
 			else
 			{

@@ -499,9 +499,9 @@ namespace PELTALIN.Glass.Meta
 		/// </summary>
 		private void SyncArmAchivements(bool save)
 		{
-			var par = new Dictionary<string, int>();
+			var arm_counts = new Dictionary<string, int>();
 			foreach(var arm in arms.Keys)
-				par.Add(arm, 0);
+				arm_counts.Add(arm, 0);
 
 			foreach(var card in Env.me.meta.GetPuzzles())
 			{
@@ -519,10 +519,10 @@ namespace PELTALIN.Glass.Meta
 				if(arm == null)
 					continue;
 
-				par[arm] ++;
+				arm_counts[arm] ++;
 			}
 				
-			foreach(var item in par)
+			foreach(var item in arm_counts)
 			{
 				if(item.Value == 6)
 				{
@@ -544,9 +544,9 @@ namespace PELTALIN.Glass.Meta
 		{
 			int total_solved = 0;
 
-			var par = new Dictionary<string, int>();
+			var arm_counts = new Dictionary<string, int>();
 			foreach(var arm in arms.Keys)
-				par.Add(arm, 0);
+				arm_counts.Add(arm, 0);
 
 			foreach(var card in Env.me.meta.GetPuzzles())
 			{
@@ -578,7 +578,7 @@ namespace PELTALIN.Glass.Meta
 				if(arm == null)
 					continue;
 
-				par[arm] ++;
+				arm_counts[arm] ++;
 			}
 
 			if(total_solved >= 1)

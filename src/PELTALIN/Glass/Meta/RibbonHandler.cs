@@ -46,10 +46,10 @@ namespace PELTALIN.Glass.Meta
 			
 			// Sensitivity is centered on 0.5. Below it the multiplier shrinks to as low as 12.5 -
 			// 0.5*12.5*1.9 = 0.625; above it, it grows to as much as 12.5 + 12.5*0.5*7 = 56.25.
-			float yy = option <= 0 ? DRAG_SENSITIVITY + option * DRAG_SENSITIVITY* 1.9f :
+			float multiplier = option <= 0 ? DRAG_SENSITIVITY + option * DRAG_SENSITIVITY* 1.9f :
 			 						 DRAG_SENSITIVITY + DRAG_SENSITIVITY* option * 7;
 
-			this._force_momento.AddForce(new Vector3(delta * yy, 0f, 0f));
+			this._force_momento.AddForce(new Vector3(delta * multiplier, 0f, 0f));
 		}
 
 
@@ -191,7 +191,7 @@ namespace PELTALIN.Glass.Meta
 			// Places card number index at the right edge of the visible area, offset by 25. The
 			// clamp below uses Count + 1 so there is room for a card about to be added.
 			position.x = 25.0f - ((index + 1) * spacing - items_count() * spacing) * container.localScale.x;
-			float x = ((float)(_cards.Count + 1) * spacing - items_count() * spacing) * container.localScale.x;
+			float x = ((_cards.Count + 1) * spacing - items_count() * spacing) * container.localScale.x;
 			if (x < 0f)
 				x = 0f;
 			
@@ -210,7 +210,7 @@ namespace PELTALIN.Glass.Meta
 			// The leftmost allowed position is 25 minus the overflow width: Count*spacing minus
 			// the visible items' width, scaled. Fewer cards than fit gives zero overflow, which
 			// pins the ribbon at 25.
-			float x = ((float)_cards.Count  * spacing - items_count() * spacing) * container.localScale.x;
+			float x = (_cards.Count  * spacing - items_count() * spacing) * container.localScale.x;
 			if (x < 0f)
 				x = 0f;
 			
@@ -218,26 +218,25 @@ namespace PELTALIN.Glass.Meta
 			container.localPosition = position;
 			UpdateItemsVisibility();
 
-			var after = container.localPosition;
-			return after - before;
+			return container.localPosition - before;
 		}
 
 		private void UpdateItemsVisibility()
 		{
-			float ss = spacing * container.localScale.x;
+			float scaled_spacing = spacing * container.localScale.x;
 
-			int aa = 1;
-			int nn = 2;
+			int extra_slots = 1;
+			int left_slots = 2;
 			if(App.ResolveAspectRatio() == AspectRatio.Aspect_16x9)
 			{
-				nn--;
-				aa--;
+				left_slots--;
+				extra_slots--;
 			}
 			// On 16:9 the visible band loses one extra slot on each side. Cards outside the band
 			// are deactivated together with their country labels.
-			float width = (items_count() + aa) * ss;
+			float width = (items_count() + extra_slots) * scaled_spacing;
 
-			float left = container.parent.TransformPoint(25 - ss * nn, 0,0).x;
+			float left = container.parent.TransformPoint(25 - scaled_spacing * left_slots, 0,0).x;
 			float right = container.parent.TransformPoint(25 + Mathf.Abs(width), 0, 0).x;
 
 			foreach(var p in _cards)
