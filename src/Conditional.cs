@@ -50,8 +50,8 @@ public class Conditional : MonoBehaviour {
 	                if (this.recursive)
 	                {
 	                    MeshRenderer[] renderers = target.GetComponentsInChildren<MeshRenderer>();
-	                    foreach (MeshRenderer Renderer in renderers)
-	                        Renderer.material = material_instance;
+	                    foreach (MeshRenderer meshRenderer in renderers)
+	                        meshRenderer.material = material_instance;
 	                }
 	                else
 	                target.GetComponent<MeshRenderer>().material = material_instance;

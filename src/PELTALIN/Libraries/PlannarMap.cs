@@ -26,8 +26,6 @@ namespace PELTALIN.Libraries
 			float xScale = maxDims.x - minDims.x;
 			float yScale = maxDims.y - minDims.y;
 
-			System.Random rand = new System.Random();
-
 			foreach(MeshFilter filter in GetComponentsInChildren<MeshFilter>())
 			{
 				Mesh mesh = filter.mesh;

@@ -132,8 +132,7 @@ namespace PELTALIN.Glass.VFX {
 
         // fly
         if(_fly) {
-          var pp = Vector3.Lerp(_orig, _dest, Env.me.ux.bum_fly_curve.Evaluate(delta));
-          _tfm.position = pp;
+          _tfm.position = Vector3.Lerp(_orig, _dest, Env.me.ux.bum_fly_curve.Evaluate(delta));
         }
 
         var phase_delta = Mathf.Clamp01((Time.time - _phase_started) / _phase_time);
